@@ -1,0 +1,22 @@
+using System;
+
+namespace Dalledor {
+	/// <summary>
+	/// Specify what is considered to be used implicitly when marked with ImplicitUse or <see cref="ImplicitUseKindFlags"/>.
+	/// </summary>
+	[Flags]
+	enum ImplicitUseTargetFlags {
+		Default = Itself,
+		Itself = 1,
+
+		/// <summary>
+		/// Members of entity marked with attribute are considered used.
+		/// </summary>
+		Members = 2,
+		/// <summary>
+		/// Entity marked with attribute and all its members considered used.
+		/// </summary>
+		WithMembers = Itself | Members
+	}
+
+}

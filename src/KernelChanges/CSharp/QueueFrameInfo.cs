@@ -1,0 +1,19 @@
+using System;
+using Dalledor.Imaging;
+
+namespace Recar2
+{
+	public class QueueFrameInfo
+	{
+		public QueueFrameInfo(IImageMatrix m, System.DateTime created, int channelId)
+		{
+			Created = created;
+			ChannelId = channelId;
+			Matrix = m;
+		}
+
+		public IImageMatrix Matrix;
+		public DateTime Created;
+		public int ChannelId;
+	}
+}

@@ -1,0 +1,7 @@
+namespace Recar2.Protection
+{
+    internal interface IDongleChecker
+    {
+        bool IsPresent { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Recar2.Protection
+{
+    public enum SignaturePermission
+    {
+        Undefined,
+        Allow,
+        Deny
+    }
+}

@@ -1,0 +1,8 @@
+namespace Recar2
+{
+    public interface IDisplayedException
+    {
+        string DisplayMessage { get; }
+        bool IsSilent { get; }
+    }
+}

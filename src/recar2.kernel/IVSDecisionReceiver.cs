@@ -1,0 +1,9 @@
+using Recar2.Algorithms;
+
+namespace Recar2
+{
+    public interface IVSDecisionReceiver
+    {
+        void ProcessDecison(Decision d);
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Recar2
+{
+    internal interface IVideoChannelContainer
+    {
+        IReadOnlyList<VideoChannel> VideoChannels { get; }
+    }
+}

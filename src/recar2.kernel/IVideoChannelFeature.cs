@@ -1,0 +1,9 @@
+using Dalledor.Video;
+
+namespace Recar2
+{
+    public interface IVideoChannelFeature
+    {
+        string Name { get; }
+    }
+}
