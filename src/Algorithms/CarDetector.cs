@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Dalledor;
+using Verify = Dalledor.Verify;
 using Dalledor.Imaging;
 using Dalledor.Setup.Controls;
 using Dalledor.Setup.Settings;

@@ -1,5 +1,6 @@
 using System;
 using Dalledor;
+using Verify = Dalledor.Verify;
 using Recar2.Algorithms;
 using Recar2.ProcessUnit;
 

@@ -10,7 +10,7 @@ namespace Recar2.ProcessUnit
     {
         private readonly IReadOnlyList<IDecisionAggregator> _decisionAggregators;
 
-        public CompositeDecisionAggregator(IEnumerable<IDecisionAggregator> decisionAggregators)
+        public CompositeDecisionAggregator(params IDecisionAggregator[] decisionAggregators)
         {
             Argument.IsNotNull(decisionAggregators, nameof(decisionAggregators));
 

@@ -46,7 +46,7 @@ namespace Recar2.Protection
 
         public bool IsSoft { get; }
 
-        public GuardantDecoder(GuardantProtection gp, bool isSoft)
+        public GuardantDecoder(GuardantProtection gp, bool isSoft = false)
         {
             Argument.IsNotNull(gp, nameof(gp));
 

@@ -33,6 +33,12 @@ namespace Recar2
         /// </summary>
         [StringId(nameof(VideoProcessingOrExternalPlugin))]
         [Description("Анализ видео или Внешние датчики")]
-        VideoProcessingOrExternalPlugin = 3
+        VideoProcessingOrExternalPlugin = 3,
+
+        /// <summary>
+        /// Движение считается присутствующим на каждом кадре
+        /// </summary>
+        [StringId(nameof(AlwaysDetect))]
+        AlwaysDetect = 4
     }
 }

@@ -38,6 +38,8 @@ namespace Recar2
         public IEnumerator<StencilInfo> GetEnumerator() => _stencils.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
+        private readonly IEnumerable<StencilInfo> _stencils;
+
         private static readonly Dictionary<String, String> _oldStencilsCapability = new Dictionary<String, String>
         {
             { "RU_a888aa88",  "RU_N01_a000aa00" },

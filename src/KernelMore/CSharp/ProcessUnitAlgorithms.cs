@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Dalledor;
+using Verify = Dalledor.Verify;
 using Dalledor.Diagnostics.Logs;
 using Dalledor.Ocr.PlateLocalization;
 
@@ -19,7 +20,7 @@ namespace Recar2
 		private readonly object[] _algorithms;
 		private Recar2.Algorithms.IMotionAlg _algMotionDetection;
 		private readonly Recar2.RFM.RecogStencilAlg _algRecognition;
-		private readonly Recar2.Algorithms.IDecisionAlg _algDecision;
+		private readonly Recar2.IDecisionAlg _algDecision;
 		private readonly CarDetector _carDetector;
 		private readonly PlateLocalizationAlg _plateLocalizationAlg;
 		private readonly Recar2.Algorithms.MemoryManagement.FramesDictionary _frames;
@@ -71,7 +72,7 @@ namespace Recar2
 			}
 		}
 
-		public Recar2.Algorithms.IDecisionAlg DecisionAlg
+		public Recar2.IDecisionAlg DecisionAlg
 		{
 			get
 			{

@@ -1,4 +1,3 @@
-using Dalledor.Collections;
 using Dalledor.Localization;
 
 namespace Recar2

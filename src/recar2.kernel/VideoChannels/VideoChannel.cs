@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Dalledor;
+using Verify = Dalledor.Verify;
 using Dalledor.Diagnostics.Logs;
 using Dalledor.Imaging;
 using Dalledor.IPL;
@@ -10,7 +11,6 @@ using Dalledor.Video;
 using Dalledor.Localization;
 using Recar2.Algorithms;
 using Recar2.ProcessUnit;
-using Recar2.RecogStencil;
 
 namespace Recar2
 {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using Recar2.Algorithms;
 using Dalledor;
+using Verify = Dalledor.Verify;
 using Dalledor.Diagnostics;
 using Dalledor.Diagnostics.Logs;
 using Dalledor.Imaging;
@@ -16,19 +17,6 @@ using Recar2.RFM;
 
 namespace Recar2
 {
-    public enum MotionDetectMethod
-    {
-        /// <summary>
-        /// Detect motion on current frame.
-        /// </summary>
-        DetectOnCurrentFrame,
-
-        /// <summary>
-        /// Detect motion on oldest buffered frame.
-        /// </summary>
-        DetectOnOldestBufferedFrame
-    }
-
     public sealed class ProcessRfmUnit : IDisposable
     {
         private static readonly Decision[] NoDecisions = new Decision[0];

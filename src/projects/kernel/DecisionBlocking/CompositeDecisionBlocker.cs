@@ -9,7 +9,7 @@ namespace Recar2.ProcessUnit
 	{
 		private readonly IDecisionBlocker[] _decisionBlockers;
 
-		public CompositeDecisionBlocker(IEnumerable<IDecisionBlocker> decisionBlockers)
+		public CompositeDecisionBlocker(params IDecisionBlocker[] decisionBlockers)
 		{
 			Dalledor.Verify.Argument.IsNotNull(decisionBlockers, "decisionBlockers");
 

@@ -1,5 +1,6 @@
 using System;
 using Dalledor;
+using Verify = Dalledor.Verify;
 using Dalledor.Setup.Settings;
 using Dalledor.Storage;
 using Recar2.Algorithms;
