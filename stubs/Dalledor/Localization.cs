@@ -151,15 +151,15 @@ namespace Dalledor.Localization
     public static class EnumLocalization
     {
         /// <summary>
-        /// The string of the member's [StringId] in its enum's [LocalizationScope]; no string when either is missing.
+        /// The string of the member's [StringId] (else its name) in its enum's [LocalizationScope]; no string without a scope.
         /// </summary>
         public static LocalizedString GetDisplayName<T>(T value)
         {
             var type = typeof(T);
             var scope = type.GetCustomAttribute<LocalizationScopeAttribute>();
             var name = Enum.GetName(type, value);
-            var stringId = name == null ? null : type.GetField(name).GetCustomAttribute<StringIdAttribute>();
-            return new LocalizedString(scope == null || stringId == null ? null : scope.Scope + "." + stringId.StringId);
+            var stringId = name == null ? null : type.GetField(name).GetCustomAttribute<StringIdAttribute>()?.StringId ?? name;
+            return new LocalizedString(scope == null || stringId == null ? null : scope.Scope + "." + stringId);
         }
     }
 
