@@ -863,6 +863,14 @@ namespace Recar2
             }
         }
 
+        private void AlgOnUnknownObjectDetected(object sender, UnknownObjectDetectedArgs args)
+        {
+            var handler = UnknownObjectDetected;
+            if (handler != null) {
+                handler.BeginInvoke(this, args, OnUnknownObjectDetectedProcessed, handler);
+            }
+        }
+
         private void OnMotionDetectProcessed(IAsyncResult ar)
         {
             var handler = (EventHandler<MotionDetectedEventArgs>)ar.AsyncState;
@@ -980,6 +988,7 @@ namespace Recar2
             try {
                 using (var calc = CreateCalc(ConvenientMatrixPreparation.Algorithm)) {
                     calc.MotionChanged += AlgOnMotionChanged;
+                    calc.UnknownObjectDetected += AlgOnUnknownObjectDetected;
                     while (!cancellation.IsCancellationRequested) {
                         try {
                             if (_bestStateRefreshIntervalFrameCount >= BestStateRefreshInterval) {

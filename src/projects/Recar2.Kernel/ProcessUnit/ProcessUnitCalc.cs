@@ -34,6 +34,7 @@ namespace Recar2
 		private bool _externalHasMotion;
 		private readonly ExternalMotionAlg _externalMotionAlg;
 		private bool _isFirstFrameWithMotion = true;
+		private DateTime _motionStart;
 
 		private static readonly Decision[] NoDecisions = new Decision[0];
 		private static readonly ILog Log = LogManager.GetCurrentClassLog();
@@ -66,6 +67,9 @@ namespace Recar2
 
 		/// <summary>Срабатывание движения в видеоканале.</summary>
 		public event EventHandler<MotionDetectedEventArgs> MotionChanged;
+
+		/// <summary>Обнаружение неизвестного движущегося объекта (без решения по номеру).</summary>
+		public event EventHandler<UnknownObjectDetectedArgs> UnknownObjectDetected;
 
 		/// <summary>Таймаут отслеживаения срабатываний.</summary>
 		public TimeSpan DecisionKeepTimeout { get; set; }
@@ -111,6 +115,11 @@ namespace Recar2
 				RaiseMotionChanged(frame, hasMotion);
 			}
 
+			if (hasMotion && !_prevHasMotion)
+			{
+				_motionStart = frame.TimeStamp;
+			}
+
 			_prevHasMotion = hasMotion;
 
 			Matrix matrix = frame.GrayMatrix;
@@ -137,6 +146,12 @@ namespace Recar2
 			if (decisions.Any())
 			{
 				AdvanceStageTo(ProcessUnitStage.Decision);
+			}
+			var motionData = ResetCarDetector(Stage, _motionStart);
+			if (motionData != null)
+			{
+				UnknownObjectDetected?.Invoke(this, new UnknownObjectDetectedArgs(_videoChannel, new[] { motionData.Frame },
+					motionData.MotionStart, motionData.MotionEnd));
 			}
 			if (_isFirstFrameWithMotion && hasMotion)
 			{
