@@ -1,0 +1,131 @@
+using System;
+using System.Drawing;
+using System.IO;
+using Dalledor.Storage;
+using Dalledor.Storage.Xml;
+using Recar2.Algorithms;
+using Recar2.ProcessUnit;
+using Xunit;
+
+namespace Recar2.Tests
+{
+    /// <summary>
+    /// The configuration rules the kernel's save/load rests on: settings through XML storage, defaults for absent parts,
+    /// algorithm settings found by attribute, interval settings.
+    /// </summary>
+    public sealed class ConfigurationRulesTests
+    {
+        private static void XmlRoundTrip(Action<IObjectStorageWriter> save, Action<IObjectStorageReader> load)
+        {
+            using (var stream = new MemoryStream())
+            {
+                XmlDataFormat.SerializeTo(stream, XmlWriterContext.Default, save);
+                stream.Position = 0;
+                XmlDataFormat.DeserializeFrom(stream, XmlReaderContext.Default, load);
+            }
+        }
+
+        private static object[] Values(ProcessRfmUnitConfiguration c)
+        {
+            return new object[]
+            {
+                c.IsActive.Value, c.MotionDetectMethod.Value, c.DecisionKeepTimeout.Value, c.FrameQueueSize.Value,
+                c.IsColorImageEnabled.Value, c.IsCopyImagesInMotionsFrames.Value, c.BlockByPrevDecisionMode.Value,
+                c.BlockUp.Value, c.BlockDown.Value, c.BlockUndefined.Value, c.FrozenBlockEnabled.Value,
+                c.FrozenCounter.Value, c.FrozenPlateZoneIntersection.Value, c.KnownPlateListEnabled.Value
+            };
+        }
+
+        private static ProcessRfmUnitConfiguration ChangedConfiguration()
+        {
+            var c = new ProcessRfmUnitConfiguration(VideoChannelMode.Default);
+            c.IsActive.Value = false;
+            c.MotionDetectMethod.Value = MotionDetectMethod.AlwaysDetect;
+            c.DecisionKeepTimeout.Value = TimeSpan.FromSeconds(42.5);
+            c.FrameQueueSize.Value = 7;
+            c.IsColorImageEnabled.Value = true;
+            c.IsCopyImagesInMotionsFrames.Value = true;
+            c.BlockByPrevDecisionMode.Value = BlockByPrevDecisionMode.Last;
+            c.BlockUp.Value = true;
+            c.BlockDown.Value = true;
+            c.BlockUndefined.Value = true;
+            c.FrozenBlockEnabled.Value = true;
+            c.FrozenCounter.Value = 33;
+            c.FrozenPlateZoneIntersection.Value = 0.3;
+            c.KnownPlateListEnabled.Value = false;
+            return c;
+        }
+
+        [Fact]
+        public void ProcessUnitConfigurationSurvivesXml()
+        {
+            var saved = ChangedConfiguration();
+            var loaded = new ProcessRfmUnitConfiguration(VideoChannelMode.Default);
+
+            XmlRoundTrip(saved.SaveConfiguration, loaded.LoadConfiguration);
+
+            Assert.Equal(Values(saved), Values(loaded));
+        }
+
+        [Fact]
+        public void AbsentPartsFallBackToDefaults()
+        {
+            var defaults = Values(new ProcessRfmUnitConfiguration(VideoChannelMode.Default));
+            var configuration = ChangedConfiguration();
+            Assert.NotEqual(defaults, Values(configuration));
+
+            // No parameters and no DuplicateDecisionBlocker/DirectionalDecisionBlocker/FrozenDecisionBlocker children.
+            configuration.LoadConfiguration(new MemoryStorageReader(new MemoryStorage()));
+
+            Assert.Equal(defaults, Values(configuration));
+        }
+
+        [Fact]
+        public void AlgorithmSettingsAreFoundByAttributeAndRoundTrip()
+        {
+            Assert.Null(AlgorithmSettingsHelper.TryGetSettingsFor(new object(), VideoChannelMode.Default));
+
+            // DecisionHelperSettings has a () constructor.
+            var helper = new DecisionHelper { MinPlateSimilarity = 0.7, IgnoreMovementDirection = false, DecisionHistoryLength = 10 };
+            var copy = new DecisionHelper();
+            var settings = AlgorithmSettingsHelper.TryGetSettingsFor(helper, VideoChannelMode.Default);
+            var copySettings = AlgorithmSettingsHelper.TryGetSettingsFor(copy, VideoChannelMode.Default);
+            Assert.Equal("DecisionHelperConfig", settings.AlgorithmName);
+
+            XmlRoundTrip(settings.Save, copySettings.Load);
+            copySettings.Apply(copy);
+
+            Assert.Equal(0.7, copy.MinPlateSimilarity);
+            Assert.False(copy.IgnoreMovementDirection);
+            Assert.Equal(10, copy.DecisionHistoryLength);
+
+            // CarDetectorSettings has a (VideoChannelMode) constructor.
+            var detector = new CarDetector { Rect = new Rectangle(10, 20, 300, 200), CountDetected = 5 };
+            var detectorCopy = new CarDetector();
+            var detectorSettings = AlgorithmSettingsHelper.TryGetSettingsFor(detectorCopy, VideoChannelMode.Multi);
+
+            XmlRoundTrip(AlgorithmSettingsHelper.TryGetSettingsFor(detector, VideoChannelMode.Multi).Save, detectorSettings.Load);
+            detectorSettings.Apply(detectorCopy);
+
+            Assert.Equal(detector.Rect, detectorCopy.Rect);
+            Assert.Equal(5, detectorCopy.CountDetected);
+        }
+
+        [Fact]
+        public void IntervalSettingsRefuseOutOfRangeValues()
+        {
+            var c = new ProcessRfmUnitConfiguration(VideoChannelMode.Default);
+            var changes = 0;
+            c.SettingChanged += (sender, args) => changes++;
+
+            Assert.Throws<ArgumentOutOfRangeException>(() => c.FrameQueueSize.Value = 100);
+            Assert.Throws<ArgumentOutOfRangeException>(() => c.FrozenPlateZoneIntersection.Value = 1.5);
+            Assert.Throws<ArgumentOutOfRangeException>(() => c.DecisionKeepTimeout.Value = TimeSpan.FromHours(2));
+            c.FrameQueueSize.Value = c.FrameQueueSize.Default;
+            Assert.Equal(0, changes);
+
+            c.FrameQueueSize.Value = 99;
+            Assert.Equal(1, changes);
+        }
+    }
+}
