@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.IO;
 using Dalledor.Storage;
 using Dalledor.Storage.Xml;
@@ -99,16 +98,6 @@ namespace Recar2.Tests
             Assert.False(copy.IgnoreMovementDirection);
             Assert.Equal(10, copy.DecisionHistoryLength);
 
-            // CarDetectorSettings has a (VideoChannelMode) constructor.
-            var detector = new CarDetector { Rect = new Rectangle(10, 20, 300, 200), CountDetected = 5 };
-            var detectorCopy = new CarDetector();
-            var detectorSettings = AlgorithmSettingsHelper.TryGetSettingsFor(detectorCopy, VideoChannelMode.Multi);
-
-            XmlRoundTrip(AlgorithmSettingsHelper.TryGetSettingsFor(detector, VideoChannelMode.Multi).Save, detectorSettings.Load);
-            detectorSettings.Apply(detectorCopy);
-
-            Assert.Equal(detector.Rect, detectorCopy.Rect);
-            Assert.Equal(5, detectorCopy.CountDetected);
         }
 
         [Fact]

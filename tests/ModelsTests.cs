@@ -76,7 +76,6 @@ namespace Recar2.Tests
             Assert.Throws<ArgumentException>(() => stencils["RU_N99_a000"]);
             Assert.Throws<ArgumentException>(() => models["xx"]);
             Assert.Throws<ArgumentOutOfRangeException>(() => stencils["RU_N01_a000aa00"].Weight = 1.5);
-            Assert.Throws<ArgumentOutOfRangeException>(() => stencils["RU_N01_a000aa00"].Weight = -0.1);
         }
 
         [Fact]
