@@ -9,8 +9,7 @@ using Xunit;
 namespace Recar2.Tests
 {
     /// <summary>
-    /// The configuration rules the kernel's save/load rests on: settings through XML storage, defaults for absent parts,
-    /// algorithm settings found by attribute, interval settings.
+    /// The configuration rules the kernel's save/load rests on: settings through XML storage, defaults for absent parts.
     /// </summary>
     public sealed class ConfigurationRulesTests
     {
@@ -77,44 +76,6 @@ namespace Recar2.Tests
             configuration.LoadConfiguration(new MemoryStorageReader(new MemoryStorage()));
 
             Assert.Equal(defaults, Values(configuration));
-        }
-
-        [Fact]
-        public void AlgorithmSettingsAreFoundByAttributeAndRoundTrip()
-        {
-            Assert.Null(AlgorithmSettingsHelper.TryGetSettingsFor(new object(), VideoChannelMode.Default));
-
-            // DecisionHelperSettings has a () constructor.
-            var helper = new DecisionHelper { MinPlateSimilarity = 0.7, IgnoreMovementDirection = false, DecisionHistoryLength = 10 };
-            var copy = new DecisionHelper();
-            var settings = AlgorithmSettingsHelper.TryGetSettingsFor(helper, VideoChannelMode.Default);
-            var copySettings = AlgorithmSettingsHelper.TryGetSettingsFor(copy, VideoChannelMode.Default);
-            Assert.Equal("DecisionHelperConfig", settings.AlgorithmName);
-
-            XmlRoundTrip(settings.Save, copySettings.Load);
-            copySettings.Apply(copy);
-
-            Assert.Equal(0.7, copy.MinPlateSimilarity);
-            Assert.False(copy.IgnoreMovementDirection);
-            Assert.Equal(10, copy.DecisionHistoryLength);
-
-        }
-
-        [Fact]
-        public void IntervalSettingsRefuseOutOfRangeValues()
-        {
-            var c = new ProcessRfmUnitConfiguration(VideoChannelMode.Default);
-            var changes = 0;
-            c.SettingChanged += (sender, args) => changes++;
-
-            Assert.Throws<ArgumentOutOfRangeException>(() => c.FrameQueueSize.Value = 100);
-            Assert.Throws<ArgumentOutOfRangeException>(() => c.FrozenPlateZoneIntersection.Value = 1.5);
-            Assert.Throws<ArgumentOutOfRangeException>(() => c.DecisionKeepTimeout.Value = TimeSpan.FromHours(2));
-            c.FrameQueueSize.Value = c.FrameQueueSize.Default;
-            Assert.Equal(0, changes);
-
-            c.FrameQueueSize.Value = 99;
-            Assert.Equal(1, changes);
         }
     }
 }

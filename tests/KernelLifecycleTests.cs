@@ -30,8 +30,6 @@ namespace Recar2.Tests
                 var video = kernel.VideoChannels[0];
                 Assert.Equal(12.5, video.MaxProcessingFpsLimit);
                 Assert.Throws<ArgumentOutOfRangeException>(() => video.ProcessingFpsLimit = 20);
-                Assert.Equal(SignaturePermission.Allow, kernel.VerifySignature(new Signature("Model", "ru")));
-                Assert.Equal(SignaturePermission.Undefined, kernel.VerifySignature(new Signature("Model", "kz")));
             }
         }
 

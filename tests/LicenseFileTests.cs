@@ -7,7 +7,7 @@ using Xunit;
 namespace Recar2.Tests
 {
     /// <summary>
-    /// J4: licence files written by <see cref="LicenseHelper"/> with a key pair, read with its public key.
+    /// Licence files written by <see cref="LicenseHelper"/> with a key pair, read with its public key.
     /// </summary>
     public sealed class LicenseFileTests
     {

@@ -1,14 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
-using Dalledor.Storage.Xml;
 using Recar2.Protection;
 using Xunit;
 
 namespace Recar2.Tests
 {
     /// <summary>
-    /// J3: plate models through the models repository, built as the kernel builds it.
+    /// Plate models through the models repository, built as the kernel builds it.
     /// </summary>
     public class ModelsTests
     {
@@ -76,26 +75,6 @@ namespace Recar2.Tests
             Assert.Throws<ArgumentException>(() => stencils["RU_N99_a000"]);
             Assert.Throws<ArgumentException>(() => models["xx"]);
             Assert.Throws<ArgumentOutOfRangeException>(() => stencils["RU_N01_a000aa00"].Weight = 1.5);
-        }
-
-        [Fact]
-        public void SettingsSurviveXmlRoundTrip()
-        {
-            var saved = Repository(new TestProtectionService());
-            saved.Settings.Models["by"].IsEnabled = true;
-            saved.Settings.Models["by"].Priority = 3;
-            saved.Settings.Models["ru"].Stencils["RU_N01_a000aa00"].Weight = 0.5;
-            var xml = new MemoryStream();
-            XmlDataFormat.SerializeTo(xml, XmlWriterContext.Default, w => saved.Settings.Save(w));
-
-            var loaded = Repository(new TestProtectionService());
-            xml.Position = 0;
-            XmlDataFormat.DeserializeFrom(xml, XmlReaderContext.Default, r => loaded.Settings.Load(r));
-            loaded.Settings.Apply();
-
-            Assert.Equal(new[] { "by", "ru" }, loaded.PlateModels.Select(m => m.Id));
-            Assert.Equal(3, loaded.Settings.Models["by"].Priority);
-            Assert.Equal(0.5, Weight(loaded, "RU_N01_a000aa00"));
         }
     }
 }

@@ -8,7 +8,7 @@ namespace Recar2.Tests
 {
     /// <summary>
     /// Draws scenes with plates as the engine reads them: a white box (6n + 1)c x 9c on a darker background,
-    /// with the black 5x7-cell glyphs of <see cref="PlateGlyphs"/>.
+    /// with the black 5x7-cell glyphs of <see cref="PlateGlyphs"/>; a space leaves its place blank.
     /// </summary>
     internal static class PlateScene
     {
@@ -27,7 +27,8 @@ namespace Recar2.Tests
             Fill(image, new Rectangle(left, top, (6 * text.Length + 1) * Cell, 9 * Cell), (x, y) => 255);
             for (var i = 0; i < text.Length; i++)
             {
-                var glyph = PlateGlyphs.Table[text[i]];
+                if (!PlateGlyphs.Table.TryGetValue(text[i], out var glyph))
+                    continue;
                 for (var row = 0; row < 7; row++)
                     for (var column = 0; column < 5; column++)
                         if (glyph[row][column] == '#')

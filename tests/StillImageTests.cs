@@ -21,7 +21,7 @@ namespace Recar2.Tests
                 var decision = Assert.Single(kernel.ProcessImage(image, channel.Id));
                 Assert.Equal("A123BC77", decision.Plate.Number);
                 Assert.Equal("RU_N01_a000aa00", decision.Plate.Stencil.Id);
-                Assert.Empty(kernel.ProcessImage(PlateScene.Background(), channel.Id));
+                Assert.Empty(kernel.ProcessImage(PlateScene.WithPlate("        ", 80, 100), channel.Id));
                 Assert.Throws<ArgumentException>(() => kernel.ProcessImage(image, kernel.VideoChannels[0].Id));
                 var plate = Assert.Single(channel.ImageProcessed.Process(image, new ConvenientMatrixPreparationConfiguration(), CancellationToken.None));
                 Assert.Equal("A123BC77", plate.Number);

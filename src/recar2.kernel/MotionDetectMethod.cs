@@ -39,6 +39,7 @@ namespace Recar2
         /// Движение считается присутствующим на каждом кадре
         /// </summary>
         [StringId(nameof(AlwaysDetect))]
+        [Description("Всегда")]
         AlwaysDetect = 4
     }
 }

@@ -10,7 +10,7 @@ namespace Dalledor.IPL
     /// <summary>
     /// Configuration of <see cref="LinearContrastAlgProvider"/>.
     /// </summary>
-    public sealed class LinearContrastConfiguration : IVideoProcessAlgConfiguration // join: hosts enable the algorithm
+    public sealed class LinearContrastConfiguration : IVideoProcessAlgConfiguration
     {
         public bool IsEnabled { get; set; }
 
@@ -30,7 +30,7 @@ namespace Dalledor.IPL
     /// <summary>
     /// Configuration of <see cref="CorrectDistortionAlgProvider"/>.
     /// </summary>
-    public sealed class CorrectDistortionConfiguration : IVideoProcessAlgConfiguration // join: hosts enable the algorithm
+    public sealed class CorrectDistortionConfiguration : IVideoProcessAlgConfiguration
     {
         public bool IsEnabled { get; set; }
 

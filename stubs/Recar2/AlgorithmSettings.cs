@@ -50,7 +50,7 @@ namespace Recar2.Algorithms
         void Apply(object algorithm);
     }
 
-    // join: lets AlgorithmSettingsHelper fetch an algorithm's values without knowing its type
+    // Lets AlgorithmSettingsHelper fetch an algorithm's values without knowing its type.
     internal interface IFetchingAlgorithmSettings
     {
         void Fetch(object algorithm);
@@ -84,7 +84,7 @@ namespace Recar2.Algorithms
             Apply((T)algorithm);
         }
 
-        // join: takes the algorithm's current values (AlgorithmSettingsHelper.TryGetSettingsFor)
+        // Takes the algorithm's current values.
         public void Fetch(T algorithm)
         {
             Verify.Argument.IsNotNull(algorithm, nameof(algorithm));

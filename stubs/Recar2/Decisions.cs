@@ -1,5 +1,5 @@
 // Stand-in for the Recar2 recognition engine (outside code): recognition variants, plates and decisions.
-// DecisionAlg turns the variants of a still image, or the track of a moving plate, into decisions (DESIGN.md section 5).
+// DecisionAlg turns the variants of a still image, or the track of a moving plate, into decisions.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -16,7 +16,6 @@ namespace Recar2
     /// </summary>
     public sealed class KnownPlate
     {
-        // join: hosts build their lists.
         public KnownPlate(string number)
         {
             Argument.IsNotNull(number, nameof(number));
@@ -77,7 +76,6 @@ namespace Recar2.Algorithms
             Rect = rect;
         }
 
-        // join: the variant's text is made of its symbols.
         internal char Value { get; }
 
         public Rectangle Rect { get; }
@@ -156,7 +154,6 @@ namespace Recar2.Algorithms
     /// </summary>
     public class Decision
     {
-        // join: the decision algorithm and smart video sources create decisions.
         public Decision(Plate plate, DateTime timeStamp, MovementDirection movementDirection, Rectangle plateZone,
             IFrameInfo bestFrame, IEnumerable<IFrameInfo> frames)
         {
@@ -247,7 +244,6 @@ namespace Recar2.Algorithms
             _provider = provider;
         }
 
-        // join: the decision algorithm corrects its numbers.
         internal string Correct(string number)
         {
             var nearest = (_provider.KnownPlates ?? new KnownPlate[0])
@@ -264,6 +260,7 @@ namespace Recar2.Algorithms
     /// </summary>
     public class DecisionAlg
     {
+        private const int MaxUnrecognizedSymbolCount = 1;
         private static readonly Decision[] NoDecisions = new Decision[0];
         private readonly FramesDictionary _frames;
         private readonly KnownPlatesAlgorithm _knownPlates;
@@ -281,7 +278,7 @@ namespace Recar2.Algorithms
         public int DecisionTimeout { get; } = 25;
 
         /// <summary>
-        /// One decision per zone from its most probable variant, stamped now.
+        /// One decision per zone from its most probable readable variant, stamped now.
         /// </summary>
         public IReadOnlyCollection<Decision> Process(IReadOnlyCollection<SRVariant> variants)
         {
@@ -289,6 +286,7 @@ namespace Recar2.Algorithms
 
             var now = DateTime.Now;
             return variants
+                .Where(IsReadable)
                 .GroupBy(v => v.LocalizationZone)
                 .Select(g => g.OrderByDescending(v => v.Estimate.Probability).First())
                 .Select(v => new Decision(new Plate(v.ToText(), v.Stencil, v.Estimate.Probability), now,
@@ -297,7 +295,7 @@ namespace Recar2.Algorithms
         }
 
         /// <summary>
-        /// Adds a frame with variants to the track (as a copy); the track gives its decision when motion is no longer
+        /// Adds a frame with readable variants to the track (as a copy); the track gives its decision when motion is no longer
         /// present or <see cref="DecisionTimeout"/> frames pass without a variant.
         /// </summary>
         public IEnumerable<Decision> ProcessFrame(IFrameInfo frame, MotionResult motion)
@@ -305,7 +303,7 @@ namespace Recar2.Algorithms
             Argument.IsNotNull(frame, nameof(frame));
 
             var info = (FrameInfo)frame;
-            if (info.Variants.Length > 0)
+            if (info.Variants.Any(IsReadable))
             {
                 _track.Add(_frames.Copy(info));
                 _framesWithoutVariant = 0;
@@ -331,13 +329,19 @@ namespace Recar2.Algorithms
             _framesWithoutVariant = 0;
         }
 
+        // A variant with more than one unreadable symbol makes no decision.
+        private static bool IsReadable(SRVariant variant)
+        {
+            return variant.UnrecognizedSymbolCount <= MaxUnrecognizedSymbolCount;
+        }
+
         /// <summary>
         /// The most frequent text (ties: higher probability), its best frame and zone, the direction of its travel.
         /// </summary>
         private Decision Decide(DateTime timeStamp)
         {
             var readings = _track
-                .SelectMany(f => f.Variants.Select(v => new { Frame = f, Variant = v }))
+                .SelectMany(f => f.Variants.Where(IsReadable).Select(v => new { Frame = f, Variant = v }))
                 .GroupBy(r => r.Variant.ToText())
                 .OrderByDescending(g => g.Count())
                 .ThenByDescending(g => g.Max(r => r.Variant.Estimate.Probability))

@@ -1,6 +1,6 @@
 // Stand-in for the Recar2 recognition engine (outside code): motion detection, plate localisation, stencil
-// recognition and car detection, computed from the pixels per DESIGN.md section 5 and the plate drawing convention
-// of section 6 (a white box (6n + 1)c x 9c with n black 5x7-cell glyphs). Decisions: Decisions.cs; frames: Frames.cs.
+// recognition and car detection, computed from the pixels. A plate is a white box (6n + 1)c x 9c with n black
+// 5x7-cell glyphs of c x c pixels. Decisions: Decisions.cs; frames: Frames.cs.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -16,7 +16,6 @@ namespace Recar2.Algorithms
     /// <summary>
     /// Glyphs of the plate drawing convention: 7 rows of 5 cells, '#' dark; any two differ in at least 4 cells.
     /// </summary>
-    // join: tests draw plates with the engine's own glyphs (DESIGN.md section 6).
     public static class PlateGlyphs
     {
         public static readonly IReadOnlyDictionary<char, string[]> Table = new Dictionary<char, string[]>

@@ -43,7 +43,7 @@ namespace Recar2.Algorithms
 
         public object Misc { get; private set; }
 
-        // join: the decision algorithm reads the variants recognised in the frame.
+        // The variants recognised in the frame.
         public SRVariant[] Variants { get; private set; }
 
         /// <summary>
@@ -99,7 +99,6 @@ namespace Recar2.Algorithms
     /// </summary>
     public class Cropping
     {
-        // join: hosts set a process area.
         public Cropping(double left, double top, double right, double bottom)
         {
             Left = left;
@@ -257,7 +256,6 @@ namespace Recar2.Algorithms.MemoryManagement
             _factory = factory;
         }
 
-        // join: FramesDictionary takes and returns its frames.
         internal T Take()
         {
             lock (_items)
@@ -273,7 +271,6 @@ namespace Recar2.Algorithms.MemoryManagement
             return _factory();
         }
 
-        // join: FramesDictionary takes and returns its frames.
         internal void Return(T item)
         {
             lock (_items)
@@ -296,7 +293,7 @@ namespace Recar2.Algorithms.MemoryManagement
             _pool = pool;
         }
 
-        // join: the decision algorithm keeps deep copies of its track frames.
+        // A deep copy taken from the pool; the decision algorithm keeps its track in such copies.
         internal FrameInfo Copy(FrameInfo frame)
         {
             var copy = (FrameInfo)_pool.Take();
@@ -304,7 +301,7 @@ namespace Recar2.Algorithms.MemoryManagement
             return copy;
         }
 
-        // join: frames of a dropped track go back to the pool (frames of a decision belong to the decision).
+        // Frames of a dropped track go back to the pool; frames of a decision belong to the decision.
         internal void Release(IEnumerable<FrameInfo> frames)
         {
             foreach (var frame in frames)

@@ -38,7 +38,6 @@ namespace Recar2.Models
 
         public string ModelId { get; }
 
-        // join: the recognition engine fits texts to the pattern.
         public string Pattern { get; }
 
         public bool IsCorrectNumber(string number)
@@ -134,10 +133,8 @@ namespace Recar2.Models
     /// </summary>
     public interface IModelResourcesContainer
     {
-        // join: ModelsLoader lists and opens the resources.
         IEnumerable<string> ResourceNames { get; }
 
-        // join: ModelsLoader lists and opens the resources.
         Stream Open(string name);
     }
 

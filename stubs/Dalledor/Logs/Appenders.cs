@@ -151,7 +151,7 @@ namespace Dalledor.Diagnostics.Logs
         private const int Capacity = 1000;
         private readonly Queue<LoggingEvent> _events = new Queue<LoggingEvent>();
 
-        // join: what the log view reads.
+        // The kept events, oldest first.
         public LoggingEvent[] RecentEvents
         {
             get

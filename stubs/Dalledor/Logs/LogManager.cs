@@ -51,7 +51,6 @@ namespace Dalledor.Diagnostics.Logs
     /// </summary>
     public interface IAppender
     {
-        // join: how the root logger hands an event to its appenders.
         void DoAppend(LoggingEvent loggingEvent);
     }
 
@@ -60,7 +59,7 @@ namespace Dalledor.Diagnostics.Logs
     /// </summary>
     public interface IFilter
     {
-        // join: how an appender asks its filters.
+        // True when the appender takes the event.
         bool Decide(LoggingEvent loggingEvent);
     }
 

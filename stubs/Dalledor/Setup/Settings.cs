@@ -30,7 +30,6 @@ namespace Dalledor.Setup.Settings
     /// </summary>
     public interface IGeneralSetting
     {
-        // join: AlgorithmSettingsBase defaults, saves and loads its settings through these
         void SetDefault();
 
         void SaveToConfig(IObjectStorageWriter writer);
@@ -52,7 +51,6 @@ namespace Dalledor.Setup.Settings
     {
         private T _value;
 
-        // join: the constructors of the typed settings
         protected BaseSetting(string name, string displayName, T defaultValue)
         {
             Verify.Argument.IsNeitherNullNorEmpty(name, nameof(name));
@@ -66,7 +64,6 @@ namespace Dalledor.Setup.Settings
 
         public string Name { get; }
 
-        // join: the display name handed to the constructor
         internal string DisplayName { get; }
 
         public string Description { get; set; }
@@ -106,7 +103,7 @@ namespace Dalledor.Setup.Settings
             Value = reader.TryReadParameter(Name, Default);
         }
 
-        // join: interval settings refuse values out of their range
+        // Interval settings refuse values out of their range.
         protected virtual void CheckValue(T value)
         {
         }

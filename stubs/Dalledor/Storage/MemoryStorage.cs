@@ -58,13 +58,12 @@ namespace Dalledor.Storage
         {
         }
 
-        // join: XmlDataFormat builds nodes from XML elements
+        // XmlDataFormat builds nodes from XML elements.
         internal MemoryStorage(string name)
         {
             Name = name;
         }
 
-        // join: the node's name, attributes and children, shared by the readers, writers and XmlDataFormat
         internal string Name { get; }
 
         internal Dictionary<string, string> Attributes { get; } = new Dictionary<string, string>();

@@ -32,7 +32,7 @@ namespace Dalledor.Video
     /// <summary>
     /// Works on a frame in place.
     /// </summary>
-    internal interface IVideoFrameAlgorithm // join: how CompositeVideoFrameProcessor runs its algorithms
+    internal interface IVideoFrameAlgorithm
     {
         void Process(IImageMatrix matrix);
     }
@@ -60,7 +60,7 @@ namespace Dalledor.Video
                 .ToArray();
         }
 
-        internal void Process(IImageMatrix matrix) // join: VideoStreamConverter3 hands each written matrix over
+        internal void Process(IImageMatrix matrix)
         {
             foreach (var algorithm in Algorithms.OfType<IVideoFrameAlgorithm>())
                 algorithm.Process(matrix);
@@ -70,7 +70,7 @@ namespace Dalledor.Video
     /// <summary>
     /// The setup page of one pre-processing algorithm: edits <see cref="Configuration"/>.
     /// </summary>
-    public sealed class VideoProcessAlgSetupControl : ISetupControl // join: what CreateSetupControls gives
+    public sealed class VideoProcessAlgSetupControl : ISetupControl
     {
         internal VideoProcessAlgSetupControl(IVideoProcessAlgProvider algorithm, IVideoProcessAlgConfiguration configuration)
         {

@@ -33,7 +33,7 @@ namespace Dalledor.Video
     /// <summary>
     /// A frame sent by a video source.
     /// </summary>
-    public class VideoFrameEventArgs : MatrixUpdatedEventArgs // join: what a source hands to VideoStreamConverter3
+    public class VideoFrameEventArgs : MatrixUpdatedEventArgs
     {
         public VideoFrameEventArgs(DateTime timeStamp, IImageMatrix frame)
             : base(timeStamp)
@@ -56,7 +56,7 @@ namespace Dalledor.Video
         /// <summary>
         /// Raised on the source's thread for each frame.
         /// </summary>
-        event EventHandler<VideoFrameEventArgs> FrameReceived; // join: VideoStreamConverter3 listens to it
+        event EventHandler<VideoFrameEventArgs> FrameReceived;
 
         VideoSourceState State { get; }
 
@@ -113,7 +113,7 @@ namespace Dalledor.Video
     /// <see cref="Fps"/> on its own thread, optionally looping. After the last image without looping it stays
     /// <see cref="VideoSourceState.Connected"/> and sends nothing. Start plays from the first image.
     /// </summary>
-    public sealed class ImageFilesVideoSource : IVideoSource, IDisposable // join: the camera of hosts and tests
+    public sealed class ImageFilesVideoSource : IVideoSource, IDisposable
     {
         private static readonly string[] Extensions = { ".png", ".bmp", ".jpg", ".jpeg" };
         private static readonly ILog Log = LogManager.GetLog(typeof(ImageFilesVideoSource));

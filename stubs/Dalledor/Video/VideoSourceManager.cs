@@ -35,7 +35,7 @@ namespace Dalledor.Video
     /// </summary>
     public class VideoSourceInfo
     {
-        internal VideoSourceInfo(IVideoSourceProvider provider) // join: the manager registers its providers
+        internal VideoSourceInfo(IVideoSourceProvider provider)
         {
             Provider = provider;
         }
@@ -46,7 +46,7 @@ namespace Dalledor.Video
     /// <summary>
     /// Provides the no-signal source: it opens and plays, and sends no frames.
     /// </summary>
-    public sealed class NoSignalVideoSourceProvider : IVideoSourceProvider // join: the default provider
+    public sealed class NoSignalVideoSourceProvider : IVideoSourceProvider
     {
         public IVideoSource CreateVideoSource()
         {
@@ -62,7 +62,7 @@ namespace Dalledor.Video
     /// <summary>
     /// Provides <see cref="ImageFilesVideoSource"/>; saves and loads its Folder, Fps and Loop.
     /// </summary>
-    public sealed class ImageFilesVideoSourceProvider : IVideoSourceProvider, IVideoSourceConfiguration // join: the camera's provider
+    public sealed class ImageFilesVideoSourceProvider : IVideoSourceProvider, IVideoSourceConfiguration
     {
         public IVideoSource CreateVideoSource()
         {
