@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using Dalledor.IPL;
+using Dalledor.Storage;
 using Dalledor.Video;
+using Recar2.ProcessUnit;
 using Xunit;
 
 namespace Recar2.Tests
@@ -34,6 +36,9 @@ namespace Recar2.Tests
                 channel.ProcessUnitConfiguration.DecisionKeepTimeout.Value = TimeSpan.FromSeconds(7);
                 channel.ProcessUnit.Algorithms.CarDetector.IsEnabled = true;
                 channel.ProcessUnit.Algorithms.CarDetector.ClassificationThreshold = 0.3;
+                var algorithmsStorage = new MemoryStorage();
+                new ProcessRfmUnitConfiguration(kernel.VideoChannelsMode, channel.ProcessUnit.Algorithms).SaveConfiguration(new MemoryStorageWriter(algorithmsStorage));
+                Assert.NotNull(new MemoryStorageReader(algorithmsStorage).TryGetChildStorage("Algorithms"));
                 channel.Features.Get<ReconnectionFeature>().Parameters =
                     new ReconnectionFeatureParameters(true, TimeSpan.FromMinutes(20), false, TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(4), 2);
                 saved = TestKernel.SaveConfiguration(kernel);

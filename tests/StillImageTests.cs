@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Linq;
 using System.Threading;
 using Recar2.Algorithms;
@@ -63,6 +64,10 @@ namespace Recar2.Tests
                 Assert.True(zone.Contains(variants[0].SymbolsRect));
                 Assert.True(new System.Drawing.Rectangle(0, 0, PlateScene.Width, PlateScene.Height).Contains(zone));
                 Assert.True(zone.Top < variants[0].SymbolsRect.Top - variants[0].SymbolsRect.Height);
+
+                var cars = new[] { new Rectangle(0, 0, 100, 100), new Rectangle(200, 0, 100, 100) };
+                var plates = new[] { new Rectangle(40, 40, 20, 10), new Rectangle(120, 150, 20, 10) };
+                Assert.Equal(cars.Concat(new[] { plates[1] }), CarClassAlg.FinalCarZones(cars, plates));
             }
         }
     }

@@ -45,6 +45,10 @@ namespace Recar2.Tests
                 Assert.Null(channels[0].Group);
                 Assert.Empty(groups);
                 Assert.Equal(new[] { "+5", "+1", "+2", "-5", "-2", "-1" }, log);
+
+                groups.Create(4);
+                TestKernel.LoadConfiguration(kernel, TestKernel.SaveConfiguration(kernel));
+                Assert.Equal(new[] { "+4", "-4", "+4" }, log.Skip(6));
             }
         }
     }

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Threading;
 using Dalledor.Imaging;
 using Dalledor.Setup;
+using Dalledor.Video;
 using Xunit;
 
 namespace Recar2.Tests
@@ -36,6 +37,14 @@ namespace Recar2.Tests
                 Assert.Equal(image.Data, raised);
                 Assert.Equal(image.Data, snapshot.Data.Select(ColorMatrix.Luminance));
                 Assert.Equal("Start Stop", feature.Calls);
+
+                var resized = false;
+                channel.MatrixUpdated += (s, e) => resized |= e.Matrix.Width == 48;
+                channel.Start();
+                channel.SetVideoSource(channel.VideoSourceInfo, new ImageFilesVideoSource
+                    { Folder = TestKernel.WriteImages(new[] { TestKernel.Gray(48, 36, (x, y) => 7) }), Fps = 40, Loop = true });
+                TestKernel.WaitFor(() => resized);
+                channel.Stop();
             }
         }
 

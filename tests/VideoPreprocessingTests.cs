@@ -1,6 +1,10 @@
 using System;
+using System.Drawing;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using Dalledor.Imaging;
 using Dalledor.IPL;
 using Xunit;
 
@@ -51,6 +55,29 @@ namespace Recar2.Tests
 
                     Assert.Contains(Enumerable.Range(5, 20).SelectMany(y => Enumerable.Range(200, 115).Select(x => frame[y * 320 + x])), v => v != 128);
                     Assert.All(Enumerable.Range(40, 80).Select(y => frame[y * 320 + 10]), v => Assert.Equal(128, v));
+                }
+
+                var colorImage = new ColorMatrix();
+                colorImage.Resize(320, 120);
+                for (var i = 0; i < colorImage.Data.Length; i++)
+                    colorImage.Data[i] = 0xC04020;
+                var colorFolder = TestFolder.Create();
+                using (var bitmap = colorImage.CreateBitmap(new Rectangle(0, 0, 320, 120)))
+                    bitmap.Save(Path.Combine(colorFolder, "frame.png"), ImageFormat.Png);
+                using (var kernel = TestKernel.Create(new TestProtectionService()))
+                {
+                    var channel = kernel.VideoChannels[0];
+                    TestKernel.PlayImages(channel, colorFolder, 20, true);
+                    channel.ProcessUnitConfiguration.IsColorImageEnabled.Value = true;
+                    int[] frame = null;
+                    kernel.MatrixUpdated += (s, e) => frame = e.ColorMatrix?.Data.ToArray();
+                    kernel.Initialize();
+                    kernel.Start();
+                    TestKernel.WaitFor(() => frame != null);
+                    kernel.Stop();
+
+                    Assert.Contains(Enumerable.Range(5, 20).SelectMany(y => Enumerable.Range(200, 115).Select(x => frame[y * 320 + x])), v => v != 0xC04020);
+                    Assert.Equal(0xC04020, frame[60 * 320 + 10]);
                 }
             }
             finally

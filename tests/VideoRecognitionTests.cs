@@ -143,6 +143,10 @@ namespace Recar2.Tests
         [Fact]
         public void ObjectCrossingWithoutPlateIsReportedAsUnknown()
         {
+            var strictDetector = new CarDetector { IsEnabled = true, ClassificationThreshold = 1 };
+            strictDetector.Detect(PlateScene.WithObject(60));
+            Assert.Null(strictDetector.FrameInfo.GrayMatrix);
+
             using (var kernel = TestKernel.Create(new TestProtectionService()))
             {
                 var channel = kernel.VideoChannels[0];

@@ -91,6 +91,7 @@ namespace Recar2.Algorithms
         public static IList<Rectangle> FinalCarZones(IList<Rectangle> Car_zones, IList<Rectangle> LocCZ)
         {
             var resultCarzones = new List<Rectangle>(Car_zones.ToArray());
+            var farZones = new List<Rectangle>(LocCZ);
 
             try
             {
@@ -105,12 +106,13 @@ namespace Recar2.Algorithms
                         var xmargin = lcz.X + lcz.Width / 2;
                         var ymargin = lcz.Y + lcz.Height / 2;
                         var d = (xmargin - cz_xc) * (xmargin - cz_xc) + (ymargin - cz_yc) * (ymargin - cz_yc);
-                        if (d > cz_distance)
+                        if (d <= cz_distance)
                         {
-                            resultCarzones.Add(new Rectangle(lcz.X, lcz.Y, lcz.Width, lcz.Height));
+                            farZones.Remove(lcz);
                         }
                     }
                 }
+                resultCarzones.AddRange(farZones);
             }
             catch (Exception e) when (!ExceptionExtensions.IsCritical(e))
             {

@@ -60,6 +60,9 @@ namespace Recar2.Algorithms
             set
             {
                 _classificationThreshold = value;
+                var carDetectAlg = _carDetectAlg;
+                if (carDetectAlg != null)
+                    carDetectAlg.ClassificationThreshold = value;
             }
         }
 

@@ -222,6 +222,7 @@ namespace Recar2
                     var group = new VideoChannelGroup(_kernel, groupId, string.Empty);
                     group.LoadConfiguration(channelReader);
                     _list.Add(group);
+                    OnVideoChannelGroupCreated(new VideoChannelGroupEventArgs(group));
                 }
             }
         }

@@ -41,7 +41,7 @@ namespace Recar2
 
         public IVideoSource VideoSource => _channel.VideoSource;
 
-        public bool IsColorMatrixAvailable { get; }
+        public bool IsColorMatrixAvailable => _channel.ProcessUnit?.IsColorImageEnabled ?? false;
 
         public Matrix Matrix { get; }
 

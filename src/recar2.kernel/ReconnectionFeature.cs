@@ -131,7 +131,7 @@ namespace Recar2
             var log = this.Log;
             var parameters = this.Parameters;
 
-            if (context.VideoSource.State == Dalledor.Video.VideoSourceState.Connected && parameters.Reconnection && context.VideoSource != null && context.IsWorking)
+            if (context.VideoSource != null && context.VideoSource.State == Dalledor.Video.VideoSourceState.Connected && parameters.Reconnection && context.IsWorking)
             {
                 _reconnectionIsWorking = true;
 

@@ -713,12 +713,10 @@ namespace Recar2
 			Argument.IsTrue(videoChannel.Intended == ChannelIntend.ImageProcess,
 				"channelNum", "Канал не предназначен для обработки изображений.");
 
-			Argument.IsFalse(_isBusyProcessImageChannel.ContainsKey(channelNum),
-				"channelNum", "Канал занят обработкой изображения.");
-
 			_protectionService.ValidAllowDate();
 
-			_isBusyProcessImageChannel.AddOrUpdate(channelNum, false, (i, b) => b);
+			Argument.IsTrue(_isBusyProcessImageChannel.TryAdd(channelNum, false),
+				"channelNum", "Канал занят обработкой изображения.");
 			try
 			{
 				return videoChannel.ProcessUnit.ProcessImage(image);

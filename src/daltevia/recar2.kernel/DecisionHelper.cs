@@ -150,7 +150,7 @@ namespace Recar2
             IVideoChannel channel = decisionData.Channel;
             lock (_decisions)
             {
-                return channel.Group == null ? _decisions.Where(d => d.Channel == channel) : _decisions.Where(d => d.Channel.Group == channel.Group);
+                return (channel.Group == null ? _decisions.Where(d => d.Channel == channel) : _decisions.Where(d => d.Channel.Group == channel.Group)).ToArray();
             }
         }
 
@@ -159,7 +159,7 @@ namespace Recar2
             IVideoChannel channel = decisionData.Channel;
             lock (_decisions)
             {
-                return _decisions.Where(d => d.Channel == channel);
+                return _decisions.Where(d => d.Channel == channel).ToArray();
             }
         }
 

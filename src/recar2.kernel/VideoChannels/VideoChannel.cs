@@ -129,7 +129,7 @@ namespace Recar2
         /// </summary>
         public ChannelIntend Intended { get; }
 
-        public IImageMatrix ViewMatrix => ProcessUnit.IsColorImageEnabled ? (IImageMatrix) _colorMatrix : _grayMatrix;
+        public IImageMatrix ViewMatrix => (ProcessUnit?.IsColorImageEnabled ?? false) ? (IImageMatrix) _colorMatrix : _grayMatrix;
 
         /// <summary>
         /// Параметры распознавания видеоканала.
@@ -615,6 +615,7 @@ namespace Recar2
             {
                 if(_processUnit != null)
                     isAttached = _processUnit.IsWorking;
+                isAttached |= VideoSource.State == VideoSourceState.Playing || VideoSource.State == VideoSourceState.Connected;
 
                 DetachFromVideoSource(VideoSource);
             }

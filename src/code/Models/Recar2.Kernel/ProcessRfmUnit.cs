@@ -27,6 +27,8 @@ namespace Recar2
 
             public bool Enabled { get; set; }
 
+            public IKnownPlatesListProvider Provider => _provider;
+
             public IReadOnlyList<KnownPlate> KnownPlates
             {
                 get
@@ -505,6 +507,8 @@ namespace Recar2
         public void Dispose()
         {
             if (!IsDisposed) {
+                Deinit();
+                _recognizedEventArgsQueue.Dispose();
                 _stopCancellationSource?.Dispose();
                 _ewhActivate.Dispose();
                 _ewhGotFrame.Dispose();
@@ -549,8 +553,8 @@ namespace Recar2
 
         public void Deinit()
         {
-            _recognizedEventArgsQueue.Dispose();
             Stop();
+            _thread?.Join();
 
             _frameBuffer?.Clear();
 
@@ -573,7 +577,7 @@ namespace Recar2
                 DecisionHelper          = this.DecisionHelper,
                 ModelProvider           = _modelProvider,
                 StencilWeightsProvider  = _stencilWeightsProvider,
-                KnownPlatesListProvider = _knownPlateListProvider,
+                KnownPlatesListProvider = _knownPlateListProvider.Provider,
                 Configuration           = config
             };
             

@@ -12,6 +12,7 @@ namespace Recar2.ProcessUnit
 		public ProcessRfmUnitConfiguration(VideoChannelMode mode, ProcessUnitAlgorithms algorithms = null)
 		{
 			Mode = mode;
+			Algorithms = algorithms;
 
 			var defaults = Mode == VideoChannelMode.Tablet ? (Defaults)new TabletDefaults() : new Defaults();
 
