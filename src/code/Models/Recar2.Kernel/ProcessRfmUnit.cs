@@ -507,7 +507,8 @@ namespace Recar2
         public void Dispose()
         {
             if (!IsDisposed) {
-                Deinit();
+                Stop();
+                _thread?.Join();
                 _recognizedEventArgsQueue.Dispose();
                 _stopCancellationSource?.Dispose();
                 _ewhActivate.Dispose();
