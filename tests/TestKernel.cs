@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using ImageFormat = System.Drawing.Imaging.ImageFormat;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using Dalledor.Imaging;
@@ -60,12 +61,20 @@ namespace Recar2.Tests
         /// </summary>
         public static string WriteImages(IEnumerable<Matrix> frames)
         {
-            var folder = TestFolder.Create();
-            var index = 0;
-            foreach (var frame in frames)
+            return WriteImages(frames.Select(frame =>
             {
                 var color = new ColorMatrix();
                 frame.CopyTo(color);
+                return color;
+            }));
+        }
+
+        public static string WriteImages(IEnumerable<ColorMatrix> frames)
+        {
+            var folder = TestFolder.Create();
+            var index = 0;
+            foreach (var color in frames)
+            {
                 using (var bitmap = color.CreateBitmap(new Rectangle(0, 0, color.Width, color.Height)))
                     bitmap.Save(Path.Combine(folder, $"frame{index++:D4}.png"), ImageFormat.Png);
             }

@@ -1,7 +1,4 @@
 using System;
-using System.Drawing;
-using ImageFormat = System.Drawing.Imaging.ImageFormat;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using Dalledor.Imaging;
@@ -61,13 +58,10 @@ namespace Recar2.Tests
                 colorImage.Resize(320, 120);
                 for (var i = 0; i < colorImage.Data.Length; i++)
                     colorImage.Data[i] = 0xC04020;
-                var colorFolder = TestFolder.Create();
-                using (var bitmap = colorImage.CreateBitmap(new Rectangle(0, 0, 320, 120)))
-                    bitmap.Save(Path.Combine(colorFolder, "frame.png"), ImageFormat.Png);
                 using (var kernel = TestKernel.Create(new TestProtectionService()))
                 {
                     var channel = kernel.VideoChannels[0];
-                    TestKernel.PlayImages(channel, colorFolder, 20, true);
+                    TestKernel.PlayImages(channel, TestKernel.WriteImages(new[] { colorImage }), 20, true);
                     channel.ProcessUnitConfiguration.IsColorImageEnabled.Value = true;
                     int[] frame = null;
                     kernel.MatrixUpdated += (s, e) => frame = e.ColorMatrix?.Data.ToArray();
