@@ -223,7 +223,7 @@ namespace Recar2
 				VideoManager?.Dispose();
 
 				// DecisionHelper.
-				this.DecisionHelper?.Dispose();
+				DecisionHelper?.Dispose();
 
 				// VideoChannels.
 				foreach (VideoChannel channel in VideoChannels)
@@ -302,8 +302,7 @@ namespace Recar2
 		{
 			get
 			{
-				bool result = _videoChannels.Exists(videoChannel => videoChannel.IsWorking);
-				return result;
+				return _videoChannels.Exists(videoChannel => videoChannel.IsWorking);
 			}
 		}
 
@@ -505,7 +504,7 @@ namespace Recar2
 				}
 
 				// DecisionHelper.
-				this.DecisionHelper?.Dispose();
+				DecisionHelper?.Dispose();
 
 				// Все фичи.
 				foreach (IKernelFeature feature in _kernelFeatures)
@@ -549,7 +548,7 @@ namespace Recar2
 			State.IsNotDisposed(this, IsDisposed);
 
 			// Монитор состояния Kernel.
-			this._kernelWorkReporter = new KernelWorkReporter(this);
+			_kernelWorkReporter = new KernelWorkReporter(this);
 
 			// Инициализация.
 			IsInitialized = true;
@@ -612,9 +611,9 @@ namespace Recar2
 			}
 
 			// Запускаем сервисы
-			foreach (IKernelFeature video in _kernelFeatures)
+			foreach (IKernelFeature feature in _kernelFeatures)
 			{
-				video.Start();
+				feature.Start();
 			}
 
 		}
@@ -636,9 +635,9 @@ namespace Recar2
 				// Оповещение, что сейчас будем останавливаться.
 				Stopping?.Invoke(this, EventArgs.Empty);
 
-				foreach (IKernelFeature video in _kernelFeatures)
+				foreach (IKernelFeature feature in _kernelFeatures)
 				{
-					video.Stop();
+					feature.Stop();
 				}
 
 				// Нет видеоканалов, нет проблем.
@@ -711,20 +710,19 @@ namespace Recar2
 			VideoChannel videoChannel = GetChannel(channelNum);
 
 			Argument.IsTrue(videoChannel.Intended == ChannelIntend.ImageProcess,
-				"channelNum", "Канал не предназначен для обработки изображений.");
+				nameof(channelNum), "Канал не предназначен для обработки изображений.");
 
 			_protectionService.ValidAllowDate();
 
 			Argument.IsTrue(_isBusyProcessImageChannel.TryAdd(channelNum, false),
-				"channelNum", "Канал занят обработкой изображения.");
+				nameof(channelNum), "Канал занят обработкой изображения.");
 			try
 			{
 				return videoChannel.ProcessUnit.ProcessImage(image);
 			}
 			finally
 			{
-				bool value;
-				_isBusyProcessImageChannel.TryRemove(channelNum, out value);
+				_isBusyProcessImageChannel.TryRemove(channelNum, out _);
 			}
 		}
 
@@ -740,10 +738,8 @@ namespace Recar2
 		/// <returns><see cref="Boolean"/>.</returns>
 		public bool ChannelExists(int channelId)
 		{
-			bool isFind = _videoChannels.Exists(channel =>
+			return _videoChannels.Exists(channel =>
 				channel.Id == channelId);
-
-			return isFind;
 		}
 
 		/// <summary>
@@ -758,9 +754,7 @@ namespace Recar2
 			Argument.IsTrue(ChannelExists(num), nameof(num), "VideoChannel does not exist.");
 			State.IsNotDisposed(this, IsDisposed);
 
-			VideoChannel result = VideoChannels.First(channel => channel.Id == num);
-
-			return result;
+			return VideoChannels.First(channel => channel.Id == num);
 		}
 
 		/// <summary>
@@ -768,12 +762,12 @@ namespace Recar2
 		/// </summary>
 		private void CreateVideoChannels()
 		{
-			int numberChannel = 0;
+			int nextChannelId = 0;
 
 			for (int i = 0; i < VideoProcessChannelCount; i++)
 			{
 				VideoChannel videoChannel = new VideoChannel(this,
-					numberChannel++,
+					nextChannelId++,
 					ChannelIntend.VideoProcess,
 					_protectionService.FpsLimit);
 
@@ -786,7 +780,7 @@ namespace Recar2
 			for (int i = 0; i < VideoOnlyViewChannelCount; i++)
 			{
 				VideoChannel videoChannel = new VideoChannel(this,
-					numberChannel++,
+					nextChannelId++,
 					ChannelIntend.VideoView);
 
 				_videoChannels.Add(videoChannel);
@@ -796,7 +790,7 @@ namespace Recar2
 			for (int i = 0; i < ImageProcessChannelCount; i++)
 			{
 				VideoChannel videoChannel = new VideoChannel(this,
-					numberChannel++,
+					nextChannelId++,
 					ChannelIntend.ImageProcess);
 
 				_videoChannels.Add(videoChannel);
@@ -1198,15 +1192,13 @@ namespace Recar2
 
 			if (childForVideoChannels != null)
 			{
-				IEnumerable<IObjectStorageReader> childForVideoChannel = childForVideoChannels.GetChildStorages();
-
-				foreach (IObjectStorageReader channel in childForVideoChannel)
+				foreach (IObjectStorageReader childForChannel in childForVideoChannels.GetChildStorages())
 				{
-					int num = channel.ReadAttribute<int>("Id");
-					VideoChannel videoChannel = _videoChannels.FirstOrDefault(v => v.Id == num);
+					int channelId = childForChannel.ReadAttribute<int>("Id");
+					VideoChannel videoChannel = _videoChannels.FirstOrDefault(v => v.Id == channelId);
 
 					// тихие ошибки загрузки - такой канал не создавался
-					videoChannel?.LoadConfiguration(channel);
+					videoChannel?.LoadConfiguration(childForChannel);
 				}
 			}
 		}

@@ -14,10 +14,10 @@ namespace Recar2
 		#region Константы и поля
 
 		// Кисть для рисования фона под метаданными.
-		private static readonly Brush Brush = new SolidBrush(Color.FromArgb(110, Color.LightGray));
+		private static readonly Brush BackgroundBrush = new SolidBrush(Color.FromArgb(110, Color.LightGray));
 
 		// Кисть для рисования текста метаданных.
-		private static readonly Brush BrushText = new SolidBrush(Color.FromArgb(140, Color.Black));
+		private static readonly Brush TextBrush = new SolidBrush(Color.FromArgb(140, Color.Black));
 
 		// Шрифт для метаданных.
 		private static readonly Font DefFont = new Font("Arial", 15f, FontStyle.Bold, GraphicsUnit.Pixel);
@@ -85,13 +85,13 @@ namespace Recar2
 					font = DefFontBig;
 				}
 
-				using (Graphics graf = Graphics.FromImage(im))
+				using (Graphics graphics = Graphics.FromImage(im))
 				{
 					// закрашиваем фон
-					graf.FillRectangle(Brush, 0, 0, im.Width, im.Height);
+					graphics.FillRectangle(BackgroundBrush, 0, 0, im.Width, im.Height);
 
 					//рисуем текст
-					graf.DrawString(data, font, BrushText, 0, 0);
+					graphics.DrawString(data, font, TextBrush, 0, 0);
 				}
 			}
 		}
@@ -160,12 +160,12 @@ namespace Recar2
 
 				if (keepAspectRatio)
 				{
-					for (; resizeIndex != resizeIndexFin;)
+					while (resizeIndex != resizeIndexFin)
 					{
 						// цикл движения по длине строки на сдвиг
-						int resizeDisplDiff = (resizeIndex + resizeWidth);
+						int resizeRowEnd = (resizeIndex + resizeWidth);
 
-						while (resizeIndex != resizeDisplDiff)
+						while (resizeIndex != resizeRowEnd)
 						{
 							// присваиваем индексу сказанного выше данные из пиксела матрицы оригинала
 							resizeData[resizeIndex++] = matrixData[matrixIndex];
@@ -179,12 +179,12 @@ namespace Recar2
 				}
 				else
 				{
-					for (; resizeIndex != resizeIndexFin;)
+					while (resizeIndex != resizeIndexFin)
 					{
 						// цикл движения по длине строки на сдвиг
-						int resizeDisplDiff = (resizeIndex + resizeWidth);
+						int resizeRowEnd = (resizeIndex + resizeWidth);
 
-						while (resizeIndex != resizeDisplDiff)
+						while (resizeIndex != resizeRowEnd)
 						{
 							// присваиваем индексу сказанного выше данные из пиксела матрицы оригинала
 							resizeData[resizeIndex++] = matrixData[matrixIndex++];
