@@ -216,11 +216,11 @@ namespace Recar2
             get
             {
                 var count      = _frameBuffer?.Count ?? 0;
-                var _BestState = _isActive        ?
+                var bestState  = _isActive        ?
                         BestAverageStage.ToLocalizedString() :
                         ProcessUnitStage.NotActive.ToLocalizedString();
                     
-                return string.Format("{0} - {1}", _BestState, count);
+                return string.Format("{0} - {1}", bestState, count);
             }
         }
 
@@ -595,9 +595,9 @@ namespace Recar2
             
             processUnit.Initialize();
 
-            var configuration = new MemoryStorage();
-            this.SaveConfiguration(new MemoryStorageWriter(configuration));
-            processUnit.LoadConfiguration(new MemoryStorageReader(configuration));
+            var storage = new MemoryStorage();
+            this.SaveConfiguration(new MemoryStorageWriter(storage));
+            processUnit.LoadConfiguration(new MemoryStorageReader(storage));
             
             return processUnit;
         }
@@ -760,8 +760,7 @@ namespace Recar2
 
         public static Rectangle CheckCutZone(Rectangle cutZone, IImageMatrix matrix)
         {
-            Rectangle resultRectangle = new Rectangle(cutZone.X, cutZone.Y,
-                                                      cutZone.Width, cutZone.Height);
+            Rectangle resultRectangle = cutZone;
             if (cutZone.X < 0) {
                 resultRectangle.X = 0;
             }
@@ -808,8 +807,7 @@ namespace Recar2
 
             var decision = args.Decision;
 
-            string reason;
-            if (!_decisionBlocker.ShouldBlock(decision, args.TimeStamp, out reason)) {
+            if (!_decisionBlocker.ShouldBlock(decision, args.TimeStamp, out _)) {
                 RaiseNumberRecognized(new RecognizedEventArgs(VideoChannel, decision));
             }
 
@@ -833,7 +831,7 @@ namespace Recar2
                 var bestFrame = eargs.Decision.BestFrame as FrameInfo;
                 if (bestFrame != null)
                 {
-                    var dateTime =
+                    var metadata =
                         $"{bestFrame.TimeStamp:HH:mm:ss dd.MM.yyyy}_{VideoChannel.ChannelName}";
 
                     if (_metadataHelper == null) {
@@ -841,7 +839,7 @@ namespace Recar2
                     }
 
                     try {
-                        _metadataHelper.RenderMetadata(bestFrame, dateTime);
+                        _metadataHelper.RenderMetadata(bestFrame, metadata);
                     }
                     catch (Exception ex) when (!ex.IsCritical()) {
                         Log.Error("ImageMetadataHelper.RenderMetadata() failed.", ex);
@@ -916,8 +914,8 @@ namespace Recar2
                 return NoDecisions;
             }
 
-            var convientMatrixPreparation = ConvenientMatrixPreparation;
-            if (convientMatrixPreparation == null) {
+            var convenientMatrixPreparation = ConvenientMatrixPreparation;
+            if (convenientMatrixPreparation == null) {
                 return NoDecisions;
             }
 
@@ -930,7 +928,7 @@ namespace Recar2
                 return NoDecisions;
             }
 
-            var variants = ProcessImage(matrix, convientMatrixPreparation.Algorithm, CancellationToken.None);
+            var variants = ProcessImage(matrix, convenientMatrixPreparation.Algorithm, CancellationToken.None);
             return decisionAlg.Process(variants.Select(v => v.Variant).ToArray());
         }
 
@@ -988,7 +986,7 @@ namespace Recar2
 
             var frameSource           = new FrameQueueSource(_frameBuffer, cancellation.WaitHandle, _ewhGotFrame);
 
-            bool mustResetRecognition = false;
+            bool hasMotion = false;
 
             try {
                 using (var calc = CreateCalc(ConvenientMatrixPreparation.Algorithm)) {
@@ -1027,7 +1025,7 @@ namespace Recar2
 
                             calc.SetMotionState(_externalMotionFlag);
                             calc.MotionDetectMethod = MotionDetectMethod;
-                            var decisions = calc.Process(frame, ref mustResetRecognition, cancellation);
+                            var decisions = calc.Process(frame, ref hasMotion, cancellation);
 
                             if (cancellation.IsCancellationRequested) {
                                 break;

@@ -18,47 +18,47 @@ namespace Recar2
 	public sealed class ProcessUnitAlgorithms : IProcessUnitAlgorithms, IEnumerable, IDisposable
 	{
 		private readonly object[] _algorithms;
-		private Recar2.Algorithms.IMotionAlg _algMotionDetection;
-		private readonly Recar2.RFM.RecogStencilAlg _algRecognition;
-		private readonly Recar2.IDecisionAlg _algDecision;
+		private IMotionAlg _algMotionDetection;
+		private readonly RecogStencilAlg _algRecognition;
+		private readonly IDecisionAlg _algDecision;
 		private readonly CarDetector _carDetector;
 		private readonly PlateLocalizationAlg _plateLocalizationAlg;
-		private readonly Recar2.Algorithms.MemoryManagement.FramesDictionary _frames;
+		private readonly FramesDictionary _frames;
 
-		public Recar2.Algorithms.VideoChannelMode Mode { get; }
+		public VideoChannelMode Mode { get; }
 
-		public Recar2.Algorithms.MemoryManagement.FramesDictionary Frames
+		public FramesDictionary Frames
 		{
 			get
 			{
-				Dalledor.Verify.State.IsNotDisposed(this, IsDisposed);
+				Verify.State.IsNotDisposed(this, IsDisposed);
 				return _frames;
 			}
 		}
 
-		public Recar2.Algorithms.IMotionAlg MotionAlg
+		public IMotionAlg MotionAlg
 		{
 			get
 			{
-				Dalledor.Verify.State.IsNotDisposed(this, IsDisposed);
+				Verify.State.IsNotDisposed(this, IsDisposed);
 				return _algMotionDetection;
 			}
 		}
 
-		public Recar2.Algorithms.CarDetector CarDetector
+		public CarDetector CarDetector
 		{
 			get
 			{
-				Dalledor.Verify.State.IsNotDisposed(this, IsDisposed);
+				Verify.State.IsNotDisposed(this, IsDisposed);
 				return _carDetector;
 			}
 		}
 
-		public Dalledor.Ocr.PlateLocalization.PlateLocalizationAlg PlateLocalizationAlg
+		public PlateLocalizationAlg PlateLocalizationAlg
 		{
 			get
 			{
-				Dalledor.Verify.State.IsNotDisposed(this, IsDisposed);
+				Verify.State.IsNotDisposed(this, IsDisposed);
 				return _plateLocalizationAlg;
 			}
 		}
@@ -67,16 +67,16 @@ namespace Recar2
 		{
 			get
 			{
-				Dalledor.Verify.State.IsNotDisposed(this, IsDisposed);
+				Verify.State.IsNotDisposed(this, IsDisposed);
 				return _algRecognition;
 			}
 		}
 
-		public Recar2.IDecisionAlg DecisionAlg
+		public IDecisionAlg DecisionAlg
 		{
 			get
 			{
-				Dalledor.Verify.State.IsNotDisposed(this, IsDisposed);
+				Verify.State.IsNotDisposed(this, IsDisposed);
 				return _algDecision;
 			}
 		}
@@ -147,10 +147,9 @@ namespace Recar2
 			{
 				// для минимизации скачкообразного изменения состояния используется создание нового экземпляра
 				// алгоритма движения и последующее копирование настроек из прежнего экземпляра
-				var algMotionDetection = _algMotionDetection as MotionDetectionAlg;
-				if(algMotionDetection != null)
+				var source = _algMotionDetection as MotionDetectionAlg;
+				if(source != null)
 				{
-					var source = algMotionDetection;
 					MotionDetectionAlg dest = MotionDetectionAlgSettings.CreateAlgorithm(this.Mode);
 					dest.AM = source.AM;
 					dest.AMotion = source.AMotion;
@@ -195,7 +194,7 @@ namespace Recar2
 
 		private static PlateLocalizationAlg CreatePlateLocalizationAlg()
 		{
-			var res = new PlateLocalizationAlg
+			return new PlateLocalizationAlg
 			{
 				PlateMaxHeightTop = 26,
 				PlateMaxHeightBottom = 26,
@@ -214,7 +213,6 @@ namespace Recar2
 				MinSquareThreshold = 50,
 				PlatesNeeded = 15
 			};
-			return res;
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()

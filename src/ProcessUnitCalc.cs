@@ -176,7 +176,7 @@ namespace Recar2
 
 		private static Rectangle CheckCutZone(Rectangle cutZone, IImageMatrix matrix)
 		{
-			var newCutZone = new Rectangle(cutZone.X, cutZone.Y, cutZone.Width, cutZone.Height);
+			var newCutZone = cutZone;
 			if (cutZone.X < 0)
 				newCutZone.X = 0;
 			if (cutZone.Y < 0)
@@ -203,11 +203,11 @@ namespace Recar2
 
 		private void DetectCar(Matrix cutMatrix)
 		{
-			var alg = _algorithms;
-			if (alg == null || alg.IsDisposed)
+			var algorithms = _algorithms;
+			if (algorithms == null || algorithms.IsDisposed)
 				return;
 
-			alg.CarDetector.Detect(cutMatrix);
+			algorithms.CarDetector.Detect(cutMatrix);
 		}
 
 		/// <summary>Сбросить детектор автомобиля, если необходимо. На этапе ProcessUnitStage.Decision
@@ -218,26 +218,26 @@ namespace Recar2
 		/// <param name="motionStart">Дата и время появления движения.</param>
 		private MotionData ResetCarDetector(ProcessUnitStage stage, DateTime motionStart)
 		{
-			var alg = _algorithms;
-			if (alg == null || alg.IsDisposed)
+			var algorithms = _algorithms;
+			if (algorithms == null || algorithms.IsDisposed)
 				return null;
 
-			if (!alg.CarDetector.IsEnabled)
+			if (!algorithms.CarDetector.IsEnabled)
 				return null;
 
 			if (stage == ProcessUnitStage.Decision)
 			{
-				alg.CarDetector.ResetDetector();
+				algorithms.CarDetector.ResetDetector();
 				return null;
 			}
-			if (alg.CarDetector.CanMakeDecision)
+			if (algorithms.CarDetector.CanMakeDecision)
 			{
 				var motionEnd = DateTime.Now;
 				var result = new MotionData();
-				alg.CarDetector.FrameInfo.CopyTo(result.Frame, true);
+				algorithms.CarDetector.FrameInfo.CopyTo(result.Frame, true);
 				result.MotionStart = motionStart;
 				result.MotionEnd = motionEnd;
-				alg.CarDetector.ResetDetector();
+				algorithms.CarDetector.ResetDetector();
 				return result;
 			}
 			return null;
@@ -245,15 +245,15 @@ namespace Recar2
 
 		public IReadOnlyList<PlateVariant> Recognize(Matrix matrix, CancellationToken cancellation)
 		{
-			var algs = _algorithms;
-			if (algs == null || algs.IsDisposed)
+			var algorithms = _algorithms;
+			if (algorithms == null || algorithms.IsDisposed)
 				return PlateVariant.NoVariants;
 
-			var recognitionAlgorithm = algs.RecognitionAlgorithm;
+			var recognitionAlgorithm = algorithms.RecognitionAlgorithm;
 			if (recognitionAlgorithm == null || recognitionAlgorithm.IsDisposed)
 				return PlateVariant.NoVariants;
 
-			var localizationAlgorithm = algs.PlateLocalizationAlg;
+			var localizationAlgorithm = algorithms.PlateLocalizationAlg;
 			if (localizationAlgorithm == null)
 				return PlateVariant.NoVariants;
 
@@ -265,12 +265,12 @@ namespace Recar2
 				if (_isFirstFrameWithMotion)
 				{
 					Log.Debug($"{_videoChannel}: source image: {matrix}.");
-					var size1 = _convenientMatrixPreparation.Configuration.RealZone1.Size;
-					var size2 = _convenientMatrixPreparation.Configuration.RealZone2.Size;
-					Log.Debug($"{_videoChannel}: plate size: min: {size1.Width:0.000} x {size1.Height:0.000} "
-						+ $"({(int)(size1.Width * matrix.Width)} x {(int)(size1.Height * matrix.Height)}), "
-						+ $"max: {size2.Width:0.000} x {size2.Height:0.000} "
-						+ $"({(int)(size2.Width * matrix.Width)} x {(int)(size2.Height * matrix.Height)}).");
+					var minPlateSize = _convenientMatrixPreparation.Configuration.RealZone1.Size;
+					var maxPlateSize = _convenientMatrixPreparation.Configuration.RealZone2.Size;
+					Log.Debug($"{_videoChannel}: plate size: min: {minPlateSize.Width:0.000} x {minPlateSize.Height:0.000} "
+						+ $"({(int)(minPlateSize.Width * matrix.Width)} x {(int)(minPlateSize.Height * matrix.Height)}), "
+						+ $"max: {maxPlateSize.Width:0.000} x {maxPlateSize.Height:0.000} "
+						+ $"({(int)(maxPlateSize.Width * matrix.Width)} x {(int)(maxPlateSize.Height * matrix.Height)}).");
 				}
 
 				foreach (var converter in _convenientMatrixPreparation.GetConverters(matrix))
@@ -343,8 +343,7 @@ namespace Recar2
 			{
 				return SRVariant.NoVariants;
 			}
-			var variants = recognitionAlgorithm.Recognize(mtx, plateZones);
-			return variants.ToArray();
+			return recognitionAlgorithm.Recognize(mtx, plateZones).ToArray();
 		}
 
 		private SRVariant[] CalculatePreLocalVariants(Matrix mtx, PlateLocalizationAlg localizationAlgorithm,
@@ -363,8 +362,7 @@ namespace Recar2
 				return SRVariant.NoVariants;
 			}
 
-			var variants = recognitionAlgorithm.Recognize(mtx, plateZones);
-			return variants.ToArray();
+			return recognitionAlgorithm.Recognize(mtx, plateZones).ToArray();
 		}
 
 		private static SRVariant[] CalculateVariantsLite(Matrix mtx, PlateLocalizationAlg localizationAlgorithm,
@@ -382,8 +380,7 @@ namespace Recar2
 			{
 				return SRVariant.NoVariants;
 			}
-			var variants = recognitionAlgorithm.Recognize(mtx, mergedZones);
-			return variants.ToArray();
+			return recognitionAlgorithm.Recognize(mtx, mergedZones).ToArray();
 		}
 
 		private void LogVariants(IReadOnlyCollection<PlateVariant> variants)
@@ -429,7 +426,7 @@ namespace Recar2
 		private DetectMotionResult DetectMotion(Matrix matrix)
 		{
 			var resultExternal = DetectMotionByExternal();
-			if (!(resultExternal.IsFailed) && resultExternal.Result.IsPresent)
+			if (!resultExternal.IsFailed && resultExternal.Result.IsPresent)
 			{
 				return resultExternal;
 			}
@@ -450,8 +447,7 @@ namespace Recar2
 			{
 				return DetectMotionResult.Failed;
 			}
-			var result = _externalMotionAlg.IsMotion(_externalHasMotion);
-			return new DetectMotionResult(result);
+			return new DetectMotionResult(_externalMotionAlg.IsMotion(_externalHasMotion));
 		}
 
 		private DetectMotionResult DetectMotionByAlg(Matrix matrix)
@@ -497,7 +493,7 @@ namespace Recar2
 		{
 			var algorithms = _algorithms;
 			if (algorithms == null || algorithms.IsDisposed)
-				return new Decision[0];
+				return NoDecisions;
 
 			return algorithms.DecisionAlg.ProcessFrame(frame, motion);
 		}
