@@ -94,7 +94,7 @@ namespace Recar2
             DateTime now = decision.TimeStamp;
             DecisionData data = new DecisionData(channel, decision, now, now);
 
-            return (from d in GetGroupDecisions(data) where (considerBlocked || (d.IsBlocked == false)) && (d.ForgetTime > now) select d).Any(d => AreDecisionsIdentical(d, data));
+            return (from d in GetGroupDecisions(data) where (considerBlocked || !d.IsBlocked) && (d.ForgetTime > now) select d).Any(d => AreDecisionsIdentical(d, data));
         }
 
         public bool IsDecisionFrozen(IVideoChannel channel, Decision decision, double minPlateZoneIntersection)
@@ -117,8 +117,7 @@ namespace Recar2
         {
             foreach (DecisionData d in GetChannelDecisions(decision))
             {
-                DecisionData d1 = d;
-                --d1.FrozenCounter;
+                --d.FrozenCounter;
                 Tracing.Tracer?.Write($"Frozen: {d}");
             }
 

@@ -40,7 +40,7 @@ namespace Recar2
             return new IGeneralSetting[]
             {
                 _minPlateSimilarity = new DoubleSetting(nameof(MinPlateSimilarity), "Минимальный порог похожести двух номеров.", "{0}", 0d, 1d, .1, Defaults.MinPlateSimilarity, true) { Description = "Минимальный порог похожести двух номеров при котором они считаются идентичными." },
-                _ignoreMovementDirection = new BooleanSetting(nameof(IgnoreMovementDirection), "Не учитывать информацию о направлении движения при сверке решений", true) { Description = "Не учитывать информацию о направлении движения при сверке решений." },
+                _ignoreMovementDirection = new BooleanSetting(nameof(IgnoreMovementDirection), "Не учитывать информацию о направлении движения при сверке решений", Defaults.IgnoreMovementDirection) { Description = "Не учитывать информацию о направлении движения при сверке решений." },
                 _decisionHistoryLength = new IntegerSetting(nameof(DecisionHistoryLength), "Максимальный размер списка принятых решений.", "{0}", 0, 2000, 1000, true) { Description = "Максимальный размер списка принятых решений."},
             };
         }

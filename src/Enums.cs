@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using EV = Dalledor.Localization.EnumLocalization;
 
 namespace Recar2
 {
@@ -24,9 +23,7 @@ namespace Recar2
         {
             Argument.IsNotNull(item, nameof(item));
 
-            var ei = (EnumItem<T>)item;
-
-            return ei.Value;
+            return ((EnumItem<T>)item).Value;
         }
 
         /// <summary>
@@ -69,9 +66,7 @@ namespace Recar2
         /// <returns>Отображаемое значение элемента перечисления.</returns>
         public static string GetLocalizeString<T>(this T value, ILocale locale) where T : struct, IConvertible
         {
-            var item = value.GetItem(locale);
-
-            return item.ToString();
+            return value.GetItem(locale).ToString();
         }
 
         private static TAttr GetAttribute<T, TAttr>(this T value)
@@ -80,9 +75,7 @@ namespace Recar2
         {
             var s = Enum.GetName(typeof(T), value);
             var fi = value.GetType().GetField(s);
-            var attr = fi.GetCustomAttribute<TAttr>();
-
-            return attr;
+            return fi.GetCustomAttribute<TAttr>();
         }
 
         /// <summary>
@@ -114,7 +107,7 @@ namespace Recar2
             public EnumItem(T value, ILocale locale)
             {
                 this.Value = value;
-                this.DisplayName = EV.GetDisplayName(value).GetValueForLocale(locale);
+                this.DisplayName = EnumLocalization.GetDisplayName(value).GetValueForLocale(locale);
 
                 if (string.IsNullOrWhiteSpace(this.DisplayName))
                 {
@@ -158,9 +151,7 @@ namespace Recar2
                     return false;
                 }
 
-                var result = this.Value.Equals(other.Value);
-
-                return result;
+                return this.Value.Equals(other.Value);
             }
 
             /// <summary>
@@ -169,9 +160,7 @@ namespace Recar2
             /// <returns>32-разрядное целое число со знаком, хэш-код для текущего объекта.</returns>
             public override int GetHashCode()
             {
-                var result = this.Value.GetHashCode();
-
-                return result;
+                return this.Value.GetHashCode();
             }
             #endregion
 
@@ -189,9 +178,7 @@ namespace Recar2
 
                     if (string.IsNullOrWhiteSpace(description))
                     {
-                        var s = this.Value.ToString(CultureInfo.InvariantCulture);
-
-                        return s;
+                        return this.Value.ToString(CultureInfo.InvariantCulture);
                     }
 
                     return description;

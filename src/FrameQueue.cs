@@ -102,10 +102,10 @@ namespace Recar2
 		{
 			ColorMatrix color = null;
 			Matrix gray = null;
-			var cimx = matrix as ColorMatrix;
-			if(cimx != null)
+			var colorInput = matrix as ColorMatrix;
+			if(colorInput != null)
 			{
-				color = cimx;
+				color = colorInput;
 			}
 			else
 			{

@@ -62,7 +62,7 @@ namespace Recar2
                 {
                     if (_queue.Count >= _maxCapacity)
                         return false;
-                    if (argPriority == EventArgPriority.Low && _queue.Count > (int) ((0.7*_maxCapacity)))
+                    if (argPriority == EventArgPriority.Low && _queue.Count > (int) (0.7*_maxCapacity))
                         return false;
                     _queue.Enqueue(eventArgs);
                 }

@@ -44,9 +44,9 @@ public sealed class ModelInfo
                 throw new ArgumentException(String.Format(CultureInfo.InvariantCulture, "Модель и описание не совпадают. Шаблон '{0}' отсутствует в описании.", stencilData.Id), "model");
         }
 
-        var stencilInfo1 = Stencils.FirstOrDefault(s => s.Stencil == null);
-        if (stencilInfo1 != null)
-            throw new ArgumentException(String.Format(CultureInfo.InvariantCulture, "Модель и описание не совпадают. Шаблон '{0}' отсутствует в модели.", stencilInfo1.Id), "model");
+        var missingStencil = Stencils.FirstOrDefault(s => s.Stencil == null);
+        if (missingStencil != null)
+            throw new ArgumentException(String.Format(CultureInfo.InvariantCulture, "Модель и описание не совпадают. Шаблон '{0}' отсутствует в модели.", missingStencil.Id), "model");
     }
 
     public override String ToString()

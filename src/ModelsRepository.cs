@@ -42,9 +42,8 @@ namespace Recar2
             var modelsLoader = new ModelsLoader(GetModelResourcesContainer(modelsDirectory), decoder);
             _activeModels = new Recar2.Models.Model[0];
 
-            var noiseModelDescription =
-                _noiseModelDescription = modelsLoader.MathModelDescriptions.FirstOrDefault(d => d.Id == "noise");
-            if (noiseModelDescription == null)
+            _noiseModelDescription = modelsLoader.MathModelDescriptions.FirstOrDefault(d => d.Id == "noise");
+            if (_noiseModelDescription == null)
             {
                 throw new InvalidOperationException("Model 'noise' not found.");
             }

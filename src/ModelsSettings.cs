@@ -13,8 +13,7 @@ namespace Recar2
         internal event EventHandler ApplyRequired;
         private void OnApplyRequired()
         {
-            var handler = ApplyRequired;
-            handler?.Invoke(this, EventArgs.Empty);
+            ApplyRequired?.Invoke(this, EventArgs.Empty);
         }
 
         internal ModelsSettings(ModelCollection collection)

@@ -5,7 +5,7 @@ namespace Recar2
 {
 	public class QueueFrameInfo
 	{
-		public QueueFrameInfo(IImageMatrix m, System.DateTime created, int channelId)
+		public QueueFrameInfo(IImageMatrix m, DateTime created, int channelId)
 		{
 			Created = created;
 			ChannelId = channelId;

@@ -42,14 +42,14 @@ namespace Recar2
             {
                 if (_list.Count == 0 || !_list.ContainsKey(channelId) || _list[channelId].Count == 0)
                     return null;
-                QueueFrameInfo eFrame = _list[channelId][0];
-                foreach (QueueFrameInfo eFrameLooking in _list[channelId])
+                QueueFrameInfo oldest = _list[channelId][0];
+                foreach (QueueFrameInfo frame in _list[channelId])
                 {
-                    if (eFrame.Created > eFrameLooking.Created)
-                        eFrame = eFrameLooking;
+                    if (oldest.Created > frame.Created)
+                        oldest = frame;
                 }
-                _list[channelId].Remove(eFrame);
-                return eFrame;
+                _list[channelId].Remove(oldest);
+                return oldest;
             }
         }
 
@@ -62,18 +62,18 @@ namespace Recar2
             {
                 if (_list.Count == 0 || !_list.ContainsKey(channelId) || _list[channelId].Count == 0)
                     return null;
-                QueueFrameInfo peekedrameInfo = null;
-                foreach (QueueFrameInfo looked in _list[channelId].Where(fff => fff.Created > lastPeekedCreated))
+                QueueFrameInfo peekedFrameInfo = null;
+                foreach (QueueFrameInfo looked in _list[channelId].Where(f => f.Created > lastPeekedCreated))
                 {
-                    if (peekedrameInfo == null)
-                        peekedrameInfo = looked;
+                    if (peekedFrameInfo == null)
+                        peekedFrameInfo = looked;
                     else
                     {
-                        if (peekedrameInfo.Created > looked.Created)
-                            peekedrameInfo = looked;
+                        if (peekedFrameInfo.Created > looked.Created)
+                            peekedFrameInfo = looked;
                     }
                 }
-                return peekedrameInfo;
+                return peekedFrameInfo;
             }
         }
 

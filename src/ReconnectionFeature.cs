@@ -125,7 +125,7 @@ namespace Recar2
             return false;
         }
 
-        private async void AttempReconnetion(object state)
+        private async void AttemptReconnection(object state)
         {
             var context = this.VideoChannelContext;
             var log = this.Log;
@@ -190,7 +190,7 @@ namespace Recar2
 
             if (context.VideoSource != null && context.VideoSource.State == Dalledor.Video.VideoSourceState.Connected && !_reconnectionIsWorking && parameters.Reconnection && context.IsWorking)
             {
-                ThreadPool.QueueUserWorkItem(AttempReconnetion);
+                ThreadPool.QueueUserWorkItem(AttemptReconnection);
             }
         }
 

@@ -62,7 +62,6 @@ namespace Recar2
         public void Save(IObjectStorageWriter writer)
         {
             Argument.IsNotNull(writer, nameof(writer));
-            Argument.IsNotNull(writer, nameof(writer));
 
             writer.WriteParameter(nameof(ReconnectionFeatureParameters.CyclicReconnection), ValueAttributeName, this.Parameters.CyclicReconnection);
             writer.WriteParameter(nameof(ReconnectionFeatureParameters.CyclicReconnectionTimeout), ValueAttributeName, this.Parameters.CyclicReconnectionTimeout);

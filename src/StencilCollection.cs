@@ -25,7 +25,7 @@ namespace Recar2
             get
             {
                 String value;
-                if (_oldStencilsCapability.TryGetValue(stencilId, out value))
+                if (_oldStencilsCompatibility.TryGetValue(stencilId, out value))
                     stencilId = value;
 
                 var result = _stencils.FirstOrDefault(info => info.Id == stencilId);
@@ -40,7 +40,7 @@ namespace Recar2
 
         private readonly IEnumerable<StencilInfo> _stencils;
 
-        private static readonly Dictionary<String, String> _oldStencilsCapability = new Dictionary<String, String>
+        private static readonly Dictionary<String, String> _oldStencilsCompatibility = new Dictionary<String, String>
         {
             { "RU_a888aa88",  "RU_N01_a000aa00" },
             { "RU_a888aa188",  "RU_N02_a000aa100" },

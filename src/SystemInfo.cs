@@ -61,22 +61,22 @@ namespace Recar2
 		{
 			public long GetMetricValue()
 			{
-				if (_perfomaceCounterIsCorrupted)
+				if (_performanceCounterIsCorrupted)
 					return Invalid;
 				try
 				{
-					return Convert.ToInt64(_prefomanceCounter.Value.NextValue());
+					return Convert.ToInt64(_performanceCounter.Value.NextValue());
 				}
 				catch (InvalidOperationException ex)
 				{
 					Log.Error("Windows performance counter is corrupted.", ex);
-					_perfomaceCounterIsCorrupted = true;
+					_performanceCounterIsCorrupted = true;
 				}
 				return Invalid;
 			}
 
-			private static readonly Lazy<PerformanceCounter> _prefomanceCounter = new Lazy<PerformanceCounter>(() => new PerformanceCounter("Memory", "Available Bytes"));
-			private static Boolean _perfomaceCounterIsCorrupted = false;
+			private static readonly Lazy<PerformanceCounter> _performanceCounter = new Lazy<PerformanceCounter>(() => new PerformanceCounter("Memory", "Available Bytes"));
+			private static Boolean _performanceCounterIsCorrupted = false;
 		}
 
 		private sealed class FreeMemoryFromWMI : ISystemMetricProvider<long>

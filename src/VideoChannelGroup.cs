@@ -142,9 +142,9 @@ namespace Recar2
 
         private int GenerateId()
         {
-            HashSet<int> hs = new HashSet<int>(_list.Select(g => g.Id));
+            HashSet<int> usedIds = new HashSet<int>(_list.Select(g => g.Id));
             int i = 1;
-            for (; hs.Contains(i); i++)
+            for (; usedIds.Contains(i); i++)
             {
             }
             return i;
@@ -214,13 +214,13 @@ namespace Recar2
         {
             Verify.Argument.IsNotNull(reader, nameof(reader));
             Clear();
-            foreach (var channelReader in reader.GetChildStorages())
+            foreach (var groupReader in reader.GetChildStorages())
             {
-                int groupId = channelReader.TryReadAttribute("Id", int.MinValue);
+                int groupId = groupReader.TryReadAttribute("Id", int.MinValue);
                 if (groupId != int.MinValue)
                 {
                     var group = new VideoChannelGroup(_kernel, groupId, string.Empty);
-                    group.LoadConfiguration(channelReader);
+                    group.LoadConfiguration(groupReader);
                     _list.Add(group);
                     OnVideoChannelGroupCreated(new VideoChannelGroupEventArgs(group));
                 }

@@ -62,7 +62,7 @@ namespace Recar2.Tests
                 var zone = Assert.Single(CarClassAlg.GetCarZones(variants, PlateScene.Width, PlateScene.Height, 1.5, 4));
 
                 Assert.True(zone.Contains(variants[0].SymbolsRect));
-                Assert.True(new System.Drawing.Rectangle(0, 0, PlateScene.Width, PlateScene.Height).Contains(zone));
+                Assert.True(new Rectangle(0, 0, PlateScene.Width, PlateScene.Height).Contains(zone));
                 Assert.True(zone.Top < variants[0].SymbolsRect.Top - variants[0].SymbolsRect.Height);
 
                 var cars = new[] { new Rectangle(0, 0, 100, 100), new Rectangle(200, 0, 100, 100) };

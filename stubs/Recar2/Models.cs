@@ -207,7 +207,7 @@ namespace Dalledor.Modeling
     /// </summary>
     public class MathModelDescription
     {
-        internal MathModelDescription(System.Xml.Linq.XElement element)
+        internal MathModelDescription(XElement element)
         {
             Id = (string)element.Attribute("Id");
         }
