@@ -798,7 +798,7 @@ namespace Recar2
         #region Storage
 
         /// <summary>
-        /// Cохраняет конфигурацию в хранилище объектов.
+        /// Сохраняет конфигурацию в хранилище объектов.
         /// </summary>
         /// <param name="writer">Интерфейс записи в хранилище объектов.</param>
         internal void SaveConfiguration(IObjectStorageWriter writer)

@@ -15,8 +15,8 @@ namespace Recar2.Algorithms
         /// </summary>
         public static List<Rectangle> GetCarZones(List<SRVariant> plates, int width_mx, int height_mx, double koefwidth, double koefheight)
         {
-            var FrameCarZones = new List<Rectangle>();
-            var PlatesZone = new List<Rectangle>();
+            var frameCarZones = new List<Rectangle>();
+            var plateZones = new List<Rectangle>();
 
             if (plates != null && plates.Any())
             {
@@ -44,7 +44,7 @@ namespace Recar2.Algorithms
                         sumY /= count;
                         sumWidth /= count;
                         sumHeight /= count;
-                        PlatesZone.Add(new Rectangle(sumX, sumY, sumWidth, sumHeight));
+                        plateZones.Add(new Rectangle(sumX, sumY, sumWidth, sumHeight));
                         startLoc = plate.LocalizationZoneNum;
                         count = 1;
                         sumX = plate.SymbolsRect.X;
@@ -58,20 +58,20 @@ namespace Recar2.Algorithms
                 sumY /= count;
                 sumWidth /= count;
                 sumHeight /= count;
-                PlatesZone.Add(new Rectangle(sumX, sumY, sumWidth, sumHeight));
+                plateZones.Add(new Rectangle(sumX, sumY, sumWidth, sumHeight));
 
-                foreach (var zone in PlatesZone)
+                foreach (var zone in plateZones)
                 {
                     var x = zone.X;
                     var y = zone.Y;
                     var width = zone.Width;
                     var height = zone.Height;
-                    var centrEdgeX = x + width / 2;
-                    var centrEdgeY = y + height / 2;
+                    var centerX = x + width / 2;
+                    var centerY = y + height / 2;
 
-                    x = (int)(centrEdgeX - width * koefwidth);
+                    x = (int)(centerX - width * koefwidth);
                     width = (int)(width * koefwidth * 2);
-                    y = (int)(centrEdgeY - height * koefheight);
+                    y = (int)(centerY - height * koefheight);
                     height = (int) (height * koefheight + height * koefheight * 0.25);
 
                     if (x < 0) x = 0;
@@ -79,10 +79,10 @@ namespace Recar2.Algorithms
                     if (x + width > width_mx) width = width_mx - x;
                     if (y + height > height_mx) height = height_mx - y;
 
-                    FrameCarZones.Add(new Rectangle(x, y, width, height));
+                    frameCarZones.Add(new Rectangle(x, y, width, height));
                 }
             }
-            return FrameCarZones;
+            return frameCarZones;
         }
 
         /// <summary>
@@ -90,35 +90,35 @@ namespace Recar2.Algorithms
         /// </summary>
         public static IList<Rectangle> FinalCarZones(IList<Rectangle> Car_zones, IList<Rectangle> LocCZ)
         {
-            var resultCarzones = new List<Rectangle>(Car_zones.ToArray());
+            var resultCarZones = new List<Rectangle>(Car_zones.ToArray());
             var farZones = new List<Rectangle>(LocCZ);
 
             try
             {
                 foreach (var cz in Car_zones)
                 {
-                    var cz_xc = cz.X + cz.Width / 2;
-                    var cz_yc = cz.Y + cz.Height / 2;
-                    var cz_distance = (cz.X - cz_xc) * (cz.X - cz_xc) + (cz.Y - cz_yc) * (cz.Y - cz_yc);
+                    var czCenterX = cz.X + cz.Width / 2;
+                    var czCenterY = cz.Y + cz.Height / 2;
+                    var czHalfDiagonalSquared = (cz.X - czCenterX) * (cz.X - czCenterX) + (cz.Y - czCenterY) * (cz.Y - czCenterY);
 
                     foreach (var lcz in LocCZ)
                     {
-                        var xmargin = lcz.X + lcz.Width / 2;
-                        var ymargin = lcz.Y + lcz.Height / 2;
-                        var d = (xmargin - cz_xc) * (xmargin - cz_xc) + (ymargin - cz_yc) * (ymargin - cz_yc);
-                        if (d <= cz_distance)
+                        var lczCenterX = lcz.X + lcz.Width / 2;
+                        var lczCenterY = lcz.Y + lcz.Height / 2;
+                        var distanceSquared = (lczCenterX - czCenterX) * (lczCenterX - czCenterX) + (lczCenterY - czCenterY) * (lczCenterY - czCenterY);
+                        if (distanceSquared <= czHalfDiagonalSquared)
                         {
                             farZones.Remove(lcz);
                         }
                     }
                 }
-                resultCarzones.AddRange(farZones);
+                resultCarZones.AddRange(farZones);
             }
-            catch (Exception e) when (!ExceptionExtensions.IsCritical(e))
+            catch (Exception e) when (!e.IsCritical())
             {
                 Log.Error("ProcUnit.FinalCarZones", e);
             }
-            return resultCarzones;
+            return resultCarZones;
         }
     }
 }

@@ -24,7 +24,7 @@ namespace Recar2.Algorithms
 
         private CarDetectAlgorithm _carDetectAlg;
         private bool _isEnabled;
-        private int _skiped;
+        private int _skipped;
         private bool _isDetected;
         private int _countDetected;
         private double _classificationThreshold;
@@ -107,7 +107,7 @@ namespace Recar2.Algorithms
 
         public bool CanMakeDecision
         {
-            get { return IsEnabled && _isDetected && _skiped >= SkipFrams && !(_countDetected < CountDetected); }
+            get { return IsEnabled && _isDetected && _skipped >= SkipFrams && _countDetected >= CountDetected; }
         }
 
         public void Detect(Matrix matrix)
@@ -126,23 +126,23 @@ namespace Recar2.Algorithms
             {
                 _isDetected = true;
                 _countDetected++;
-                _skiped = 0;
+                _skipped = 0;
 
-                var image2 = new ColorMatrix();
-                ColorSpaceConverter.Convert(matrix, image2);
+                var colorMatrix = new ColorMatrix();
+                ColorSpaceConverter.Convert(matrix, colorMatrix);
 
-                _detectedImages.Add(new FrameInfo(matrix, image2, DateTime.Now, new SRVariant[0], new object()));
+                _detectedImages.Add(new FrameInfo(matrix, colorMatrix, DateTime.Now, new SRVariant[0], new object()));
             }
             else
             {
-                _skiped += _isDetected ? 1 : 0;
+                _skipped += _isDetected ? 1 : 0;
             }
         }
 
         public void ResetDetector()
         {
             _isDetected = false;
-            _skiped = 0;
+            _skipped = 0;
             _countDetected = 0;
             _detectedImages.Clear();
         }
@@ -155,7 +155,7 @@ namespace Recar2.Algorithms
         private BooleanSetting _useFullImageRect;
         private RectangleSetting _rect;
         private IntegerSetting _countDetected;
-        private IntegerSetting _skipFrams;
+        private IntegerSetting _skipFrames;
 
         public CarDetectorSettings(VideoChannelMode mode)
             : base(mode)
@@ -194,8 +194,8 @@ namespace Recar2.Algorithms
 
         public int SkipFrames
         {
-            get { return _skipFrams.Value; }
-            set { _skipFrams.Value = value; }
+            get { return _skipFrames.Value; }
+            set { _skipFrames.Value = value; }
         }
 
         protected override IEnumerable<IGeneralSetting> CreateSettings(VideoChannelMode mode)
@@ -208,7 +208,7 @@ namespace Recar2.Algorithms
                 _rect = new RectangleSetting("Rect", "Область поиска", "{0}", Rectangle.Empty,
                     new Rectangle(10000, 10000, 10000, 10000), Rectangle.Empty),
                 _countDetected = new IntegerSetting("CountDetected", "Кол. обнаружений", "{0}", 1, 10, 2),
-                _skipFrams = new IntegerSetting("SkipFrams", "Кол. кадров пропуска", "{0}", 5, 50, 15)
+                _skipFrames = new IntegerSetting("SkipFrams", "Кол. кадров пропуска", "{0}", 5, 50, 15)
             };
         }
 

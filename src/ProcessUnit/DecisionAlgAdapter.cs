@@ -36,8 +36,7 @@ namespace Recar2.ProcessUnit
 
         private static Decision Denormalize(Decision decision)
         {
-            var plate = PlateDenormalizer.ConvertToCyrillic(decision.Plate);
-            return decision.Clone(plate);
+            return decision.Clone(PlateDenormalizer.ConvertToCyrillic(decision.Plate));
         }
     }
 }

@@ -23,8 +23,8 @@ namespace Recar2.ProcessUnit
 		{
 			Dalledor.Verify.Argument.IsNotNull(decision, "decision");
 			
-			var the_last = BlockByPrevDecisionMode == BlockByPrevDecisionMode.Last;
-			if (_decisionHelper.IsDecisionDuplicated(_videoChannel, decision, the_last))
+			var considerBlocked = BlockByPrevDecisionMode == BlockByPrevDecisionMode.Last;
+			if (_decisionHelper.IsDecisionDuplicated(_videoChannel, decision, considerBlocked))
 			{
 				reason = "previous decision duplicated";
 				return true;

@@ -6,7 +6,7 @@ namespace Recar2.ProcessUnit
 {
 	// Convert English symbols to Cyrillic
 
-	static class  PlateDenormalizer 
+	static class PlateDenormalizer
 	{
 		public static Plate ConvertToCyrillic(Plate plate)
 		{

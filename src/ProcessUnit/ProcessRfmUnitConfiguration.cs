@@ -14,7 +14,7 @@ namespace Recar2.ProcessUnit
 			Mode = mode;
 			Algorithms = algorithms;
 
-			var defaults = Mode == VideoChannelMode.Tablet ? (Defaults)new TabletDefaults() : new Defaults();
+			var defaults = Mode == VideoChannelMode.Tablet ? new TabletDefaults() : new Defaults();
 
 			IsActive = new BooleanSetting("IsActive", "IsActive", true);
 			IsActive.Changed += SettingOnChanged;
@@ -132,25 +132,25 @@ namespace Recar2.ProcessUnit
 			MotionDetectMethod.SaveToConfig(writer);
 			DecisionKeepTimeout.SaveToConfig(writer);
 
-			var g = writer.BeginChildObject("DuplicateDecisionBlocker");
-			BlockByPrevDecisionMode.SaveToConfigAsAttribute(g);
-			writer.EndChildObject(g);
+			var duplicateWriter = writer.BeginChildObject("DuplicateDecisionBlocker");
+			BlockByPrevDecisionMode.SaveToConfigAsAttribute(duplicateWriter);
+			writer.EndChildObject(duplicateWriter);
 
-			var e = writer.BeginChildObject("DirectionalDecisionBlocker");
+			var directionalWriter = writer.BeginChildObject("DirectionalDecisionBlocker");
 			{
-				e.WriteAttribute("Up", BlockUp.Value);
-				e.WriteAttribute("Down", BlockDown.Value);
-				e.WriteAttribute("Undefined", BlockUndefined.Value);
+				directionalWriter.WriteAttribute("Up", BlockUp.Value);
+				directionalWriter.WriteAttribute("Down", BlockDown.Value);
+				directionalWriter.WriteAttribute("Undefined", BlockUndefined.Value);
 			}
-			writer.EndChildObject(e);
+			writer.EndChildObject(directionalWriter);
 
-			var f = writer.BeginChildObject("FrozenDecisionBlocker");
+			var frozenWriter = writer.BeginChildObject("FrozenDecisionBlocker");
 			{
-				f.WriteAttribute("Enabled", FrozenBlockEnabled.Value);
-				f.WriteAttribute("Counter", FrozenCounter.Value);
-				f.WriteAttribute("PlateZoneIntersection", FrozenPlateZoneIntersection.Value);
+				frozenWriter.WriteAttribute("Enabled", FrozenBlockEnabled.Value);
+				frozenWriter.WriteAttribute("Counter", FrozenCounter.Value);
+				frozenWriter.WriteAttribute("PlateZoneIntersection", FrozenPlateZoneIntersection.Value);
 			}
-			writer.EndChildObject(f);
+			writer.EndChildObject(frozenWriter);
 
 			FrameQueueSize.SaveToConfig(writer);
 			IsColorImageEnabled.SaveToConfig(writer);
@@ -159,9 +159,9 @@ namespace Recar2.ProcessUnit
 
 			if (Algorithms != null && !Algorithms.IsDisposed)
 			{
-				var writer2 = writer.BeginChildObject("Algorithms");
-				SaveAlgorithmsConfiguration(writer2);
-				writer.EndChildObject(writer2);
+				var algorithmsWriter = writer.BeginChildObject("Algorithms");
+				SaveAlgorithmsConfiguration(algorithmsWriter);
+				writer.EndChildObject(algorithmsWriter);
 			}
 		}
 
@@ -173,22 +173,22 @@ namespace Recar2.ProcessUnit
 			MotionDetectMethod.LoadFromConfig(reader);
 			DecisionKeepTimeout.LoadFromConfig(reader);
 
-			var g = reader.TryGetChildStorage("DuplicateDecisionBlocker");
-			if (g != null)
+			var duplicateReader = reader.TryGetChildStorage("DuplicateDecisionBlocker");
+			if (duplicateReader != null)
 			{
-				BlockByPrevDecisionMode.LoadFromConfigAsAttribute(g);
+				BlockByPrevDecisionMode.LoadFromConfigAsAttribute(duplicateReader);
 			}
 			else
 			{
 				BlockByPrevDecisionMode.SetDefault();
 			}
 
-			var e = reader.TryGetChildStorage("DirectionalDecisionBlocker");
-			if (e != null)
+			var directionalReader = reader.TryGetChildStorage("DirectionalDecisionBlocker");
+			if (directionalReader != null)
 			{
-				BlockUp.Value = e.TryReadAttribute("Up", BlockUp.Default);
-				BlockDown.Value = e.TryReadAttribute("Down", BlockDown.Default);
-				BlockUndefined.Value = e.TryReadAttribute("Undefined", BlockUndefined.Default);
+				BlockUp.Value = directionalReader.TryReadAttribute("Up", BlockUp.Default);
+				BlockDown.Value = directionalReader.TryReadAttribute("Down", BlockDown.Default);
+				BlockUndefined.Value = directionalReader.TryReadAttribute("Undefined", BlockUndefined.Default);
 			}
 			else
 			{
@@ -197,12 +197,12 @@ namespace Recar2.ProcessUnit
 				BlockUndefined.SetDefault();
 			}
 
-			var f = reader.TryGetChildStorage("FrozenDecisionBlocker");
-			if (f != null)
+			var frozenReader = reader.TryGetChildStorage("FrozenDecisionBlocker");
+			if (frozenReader != null)
 			{
-				FrozenBlockEnabled.Value = f.TryReadAttribute("Enabled", FrozenBlockEnabled.Default);
-				FrozenCounter.Value = f.TryReadAttribute("Counter", FrozenCounter.Default);
-				FrozenPlateZoneIntersection.Value = f.TryReadAttribute("PlateZoneIntersection", FrozenPlateZoneIntersection.Default);
+				FrozenBlockEnabled.Value = frozenReader.TryReadAttribute("Enabled", FrozenBlockEnabled.Default);
+				FrozenCounter.Value = frozenReader.TryReadAttribute("Counter", FrozenCounter.Default);
+				FrozenPlateZoneIntersection.Value = frozenReader.TryReadAttribute("PlateZoneIntersection", FrozenPlateZoneIntersection.Default);
 			}
 			else
 			{
@@ -218,10 +218,10 @@ namespace Recar2.ProcessUnit
 
 			if (Algorithms != null && !Algorithms.IsDisposed)
 			{
-				var reader2 = reader.TryGetChildStorage("Algorithms");
-				if (reader2 != null)
+				var algorithmsReader = reader.TryGetChildStorage("Algorithms");
+				if (algorithmsReader != null)
 				{
-					LoadAlgorithmsConfiguration(reader2);
+					LoadAlgorithmsConfiguration(algorithmsReader);
 				}
 			}
 		}
@@ -288,10 +288,10 @@ namespace Recar2.ProcessUnit
 				var settings = Recar2.Algorithms.AlgorithmSettingsHelper.TryGetSettingsFor(impl, Mode);
 				if (settings != null)
 				{
-					var reader2 = reader.TryGetChildStorage(settings.AlgorithmName);
-					if (reader2 != null)
+					var algorithmReader = reader.TryGetChildStorage(settings.AlgorithmName);
+					if (algorithmReader != null)
 					{
-						settings.Load(reader2);
+						settings.Load(algorithmReader);
 					}
 					else
 					{
@@ -314,9 +314,9 @@ namespace Recar2.ProcessUnit
 				var settings = Recar2.Algorithms.AlgorithmSettingsHelper.TryGetSettingsFor(impl, Mode);
 				if (settings != null)
 				{
-					var writer2 = writer.BeginChildObject(settings.AlgorithmName);
-					settings.Save(writer2);
-					writer.EndChildObject(writer2);
+					var algorithmWriter = writer.BeginChildObject(settings.AlgorithmName);
+					settings.Save(algorithmWriter);
+					writer.EndChildObject(algorithmWriter);
 				}
 			}
 		}
